@@ -18,7 +18,6 @@ namespace NormeRix.Behemoth.Runtime010
     internal enum BehemothCastKind : byte { Primary, Secondary, Teleport, Storm, ToggleShield, DeployTurret, DeployMedium, DeployZone }
     internal struct BehemothChestContact { internal RoR2.ChestBehavior Chest; internal bool Legendary; }
 
-    internal enum BehemothPilotAction : byte { Toggle, Board, Drive, Teleport, BuildFortress, BuildHub, BuildZone, BuildTurret }
     /// <summary>
     /// Flag values are powers of two so events can be combined in one byte.
     /// </summary>

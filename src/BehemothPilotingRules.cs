@@ -1,6 +1,5 @@
 namespace NormeRix.Behemoth
 {
-    using NormeRix.Allies;
     public static class BehemothPilotingRules
     {
         public const float ExitDistance=25f,BoardRange=4f,ReturnRange=35f,InputTimeout=.4f,TeleportRange=500f;
@@ -9,7 +8,7 @@ namespace NormeRix.Behemoth
         public static bool Boardable(BehemothAllyKind kind)
             => kind is BehemothAllyKind.Megaron or BehemothAllyKind.Heavy
                 or BehemothAllyKind.Medium or BehemothAllyKind.Skirmisher
-                or BehemothAllyKind.Scout or BehemothAllyKind.Artillery;
+                or BehemothAllyKind.SuicideTank or BehemothAllyKind.Artillery;
         public static bool Finite(float x)=>!float.IsNaN(x)&&!float.IsInfinity(x);
         /// <summary>
         /// Input counts only when it is not from the future and is at most InputTimeout (0.4 s)
