@@ -233,7 +233,7 @@ public sealed class BehemothAllyUnit : MonoBehaviour {
 				maxDistance=BehemothAllyCombatRules.Range(Kind),radius=.12f,smartCollision=true,
 				falloffModel=BulletAttack.FalloffModel.None
 			}.Fire();
-			BehemothFxMessage.Broadcast(BehemothFxKind.AllyShell,body,origin,origin+direction*(target?(target.corePosition-origin).magnitude:BehemothAllyCombatRules.Range(Kind)),.12f,0,0,0,(byte)Kind);
+			BehemothFxMessage.Broadcast(BehemothFxKind.AllyShot,body,origin,origin+direction*(target?(target.corePosition-origin).magnitude:BehemothAllyCombatRules.Range(Kind)),.12f,0,0,0,(byte)Kind);
 			return;
 		}
 		// The shell keeps its planned speed but leaves along the barrel's actual direction.
@@ -258,7 +258,7 @@ public sealed class BehemothAllyProjectile : MonoBehaviour {
 		body=source;target=victim;kind=type;point=from;velocity=speed;gravity=g;damage=amount;crit=critical;
 		if(kind==BehemothAllyKind.Artillery)loft=new BehemothLoftFlight(BehemothAllyRig.Point(from),BehemothAllyRig.Point(speed),BehemothAllyRig.Point(victim?victim.corePosition:from+speed.normalized*200));
 		NetworkIdentity identity=victim?victim.GetComponent<NetworkIdentity>():null;
-		id=BehemothFxMessage.Broadcast(BehemothFxKind.AllyShell,source,from,speed,g,kind==BehemothAllyKind.Artillery?25:8,0,identity?(uint)identity.netId.Value:0,(byte)type);
+		id=BehemothFxMessage.Broadcast(BehemothFxKind.AllyShot,source,from,speed,g,kind==BehemothAllyKind.Artillery?25:8,0,identity?(uint)identity.netId.Value:0,(byte)type);
 	}
 	private void FixedUpdate(){
 		if(!NetworkServer.active||!Run.instance){Destroy(gameObject);return;}
@@ -299,7 +299,7 @@ public sealed class BehemothAllyProjectile : MonoBehaviour {
 	private void Impact(Vector3 location,bool explode){
 		// Blast radius is 12 for Artillery, 7 for Heavy, 10 for Megaron and 4 for everything else.
 		if(explode&&body&&body.teamComponent)new BlastAttack{attacker=body.gameObject,inflictor=body.gameObject,teamIndex=body.teamComponent.teamIndex,position=location,radius=kind==BehemothAllyKind.Artillery?12:kind==BehemothAllyKind.Heavy?7:kind==BehemothAllyKind.Megaron?10:4,baseDamage=damage,baseForce=150,crit=crit,procCoefficient=1,falloffModel=BlastAttack.FalloffModel.None,attackerFiltering=AttackerFiltering.NeverHitSelf}.Fire();
-		BehemothFxMessage.Broadcast(BehemothFxKind.AllyExplosion,body,location,Vector3.zero,.65f,explode?3:0,id,0,(byte)kind);
+		BehemothFxMessage.Broadcast(BehemothFxKind.AllyImpact,body,location,Vector3.zero,.65f,explode?3:0,id,0,(byte)kind);
 		Destroy(gameObject);
 	}
 }

@@ -240,15 +240,15 @@ namespace NormeRix.Behemoth.Runtime010
         {
             // Only teleport gets BehemothTeleportSkillDef. Every other state gets a combat def
             // whose Action maps from the state, and any unlisted state, such as the empty one,
-            // maps to None.
+            // maps to Empty.
             SkillDef def = state == typeof(BehemothLiveTeleportState)
                 ? ScriptableObject.CreateInstance<BehemothTeleportSkillDef>()
                 : ScriptableObject.CreateInstance<BehemothCombatSkillDef>();
             if (def is BehemothCombatSkillDef combat)
             {
-                combat.Action = state == typeof(BehemothHubLightningState) ? BehemothCombatAction.HubLightning :
-                    state == typeof(BehemothSupportPulseState) ? BehemothCombatAction.SupportPulse :
-                    state == typeof(BehemothShieldGenerationState) ? BehemothCombatAction.ShieldGeneration : BehemothCombatAction.None;
+                combat.Action = state == typeof(BehemothHubLightningState) ? BehemothCombatAction.Primary :
+                    state == typeof(BehemothSupportPulseState) ? BehemothCombatAction.Secondary :
+                    state == typeof(BehemothShieldGenerationState) ? BehemothCombatAction.Storm : BehemothCombatAction.Empty;
             }
             // Spaces are stripped, so "Hub Lightning" becomes BehemothHubLightning with tokens
             // BEHEMOTHHUBLIGHTNING_NAME and BEHEMOTHHUBLIGHTNING_DESC.

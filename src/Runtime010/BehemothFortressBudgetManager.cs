@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using R2API.Networking.Interfaces;
 using RoR2;
-using NormeRix.Behemoth.Adapter010;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -141,7 +141,7 @@ namespace NormeRix.Behemoth.Runtime010
         {
             if(!b || !BehemothFortressContent.FactoryBuff || !b.HasBuff(BehemothFortressContent.FactoryBuff)) return;
             var ally=b.GetComponent<BehemothAllyUnit>();
-            if(!ally || ally.Kind==BehemothAllyKind.DropZone || ally.Kind==BehemothAllyKind.None) return;
+            if(!ally || ally.Kind==BehemothAllyKind.DropZone || ally.Kind==BehemothAllyKind.Turret) return;
             a.healthTotalMult*=1.5f; a.damageTotalMult*=1.5f; a.attackSpeedTotalMult*=1.5f;
             a.moveSpeedTotalMult*=1.5f; a.shieldTotalMult*=1.5f; a.regenMultAdd+=.5f;
             a.critDamageTotalMult*=1.5f;

@@ -78,10 +78,10 @@ namespace NormeRix.Behemoth.Runtime010 {
 
         internal static void Receive(BehemothFxMessage m) {
             // Routing relies on the declared order of BehemothFxKind. Inserting a kind inside the
-            // TitanTaunt..TitanClash or AIGhost..AIRetreat spans sends it to that handler.
-            if (m.Kind >= BehemothFxKind.TitanTaunt && m.Kind <= BehemothFxKind.TitanClash) { BehemothTitanFx.Receive(m); return; }
+            // TitanPose..TitanLightning or AllyMegaronCharge..AllyMegaronDischarge spans sends it to that handler.
+            if (m.Kind >= BehemothFxKind.TitanPose && m.Kind <= BehemothFxKind.TitanLightning) { BehemothTitanFx.Receive(m); return; }
             if (m.Kind == BehemothFxKind.AllyShot || m.Kind == BehemothFxKind.AllyImpact || m.Kind == BehemothFxKind.AllyDeploy || m.Kind == BehemothFxKind.AllyAim || m.Kind == BehemothFxKind.AllyShellSync) { BehemothAllyFx.Receive(m); return; }
-            if (m.Kind >= BehemothFxKind.AIGhost && m.Kind <= BehemothFxKind.AIRetreat) { BehemothAIMegaronFx.Receive(m); return; }
+            if (m.Kind >= BehemothFxKind.AllyMegaronCharge && m.Kind <= BehemothFxKind.AllyMegaronDischarge) { BehemothAIMegaronFx.Receive(m); return; }
             GameObject actor = FindActor(m.Owner);
             CharacterBody owner = actor ? actor.GetComponent<CharacterBody>() : null;
             if (m.Kind == BehemothFxKind.CitizenBuild) {
@@ -304,7 +304,7 @@ namespace NormeRix.Behemoth.Runtime010 {
             }
         }
 
-        internal static uint Broadcast(BehemothFxKind kind, CharacterBody owner, Vector3 from, Vector3 to, float life, float size, uint id, uint target = 0, byte emitter = 0) {
+        internal static uint Broadcast(BehemothFxKind kind, CharacterBody owner, Vector3 from, Vector3 to, float life = 0, float size = 0, uint id = 0, uint target = 0, byte emitter = 0) {
             // Only the host sends effects. Clients get 0, which never matches an allocated id.
             if (!NetworkServer.active) return 0;
             NetworkIdentity identity = owner ? owner.GetComponent<NetworkIdentity>() : null;

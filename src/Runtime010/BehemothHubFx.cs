@@ -161,9 +161,9 @@ namespace NormeRix.Behemoth.Runtime010
                 foreach(ParticleSystem effect in smoke)
                 {
                     var particles=new ParticleSystem.Particle[effect.particleCount];
-                    int count=effect.GetParticles(particles);
-                    for(int j=0;j<count;j++)particles[j].remainingLifetime=Mathf.Min(particles[j].remainingLifetime,.65f);
-                    effect.SetParticles(particles,count);
+                    int count2=effect.GetParticles(particles);
+                    for(int j=0;j<count2;j++)particles[j].remainingLifetime=Mathf.Min(particles[j].remainingLifetime,.65f);
+                    effect.SetParticles(particles,count2);
                 }
             wasDamaged=target>0;
             // Severity eases at 1.5 per second, so going from 0 to 1 takes about 0.67 s.

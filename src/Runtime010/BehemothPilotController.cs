@@ -67,10 +67,10 @@ public sealed class BehemothPilotController : MonoBehaviour
     internal bool EligibleToBoard => !locked && Mode != BehemothPilotMode.Driving && (!citizen || Mode == BehemothPilotMode.OnFoot);
     internal void BuildCitizen(int kind, Vector3 point, float yaw, float scale, float walls = 1f)
     {
-        // Kinds 0..3 map onto BuildTurret..BuildArmory, so kind 2 becomes action 6 (BuildHub).
+        // Kinds 0..3 map onto BuildArmory..BuildTurret in reverse, so kind 1 (hub) becomes action 6 (BuildHub).
         if (kind < 0 || kind > 3) return;
         buildYaw = yaw; buildScale = scale; buildWalls = walls;
-        Request((BehemothPilotAction)(4 + kind), 0, point);
+        Request((BehemothPilotAction)(7 - kind), 0, point);
     }
     private bool Local => body && body.isPlayerControlled && body.hasEffectiveAuthority;
 

@@ -284,13 +284,13 @@ namespace NormeRix.Behemoth.Runtime010
         /// </summary>
         void Remember(Behaviour component) { if (component && !behaviours.ContainsKey(component)) behaviours[component] = component.enabled; }
         /// <summary>
-        /// Always restores first, so modes never stack. None only restores. OnFoot requires a
+        /// Always restores first, so modes never stack. Native only restores. OnFoot requires a
         /// BehemothCitizenBody and throws otherwise.
         /// </summary>
         internal void Apply(BehemothPilotMode next, bool behemoth, CharacterBody vehicle)
         {
             Restore();
-            if (next == BehemothPilotMode.None) return;
+            if (next == BehemothPilotMode.Native) return;
             if (next == BehemothPilotMode.OnFoot)
             {
                 // Ordinary foot control deliberately stops here: no vehicle model, no

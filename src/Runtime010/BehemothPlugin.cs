@@ -40,7 +40,7 @@ namespace NormeRix.Behemoth.Runtime010
     [BepInDependency(R2API.PrefabAPI.PluginGUID, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency(R2API.LanguageAPI.PluginGUID, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency(R2API.Networking.NetworkingAPI.PluginGUID, BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency(R2API.RecalculateStats.RecalculateStatsAPI.PluginGUID, "1.7.0")]
+    [BepInDependency(R2API.RecalculateStatsAPI.PluginGUID, "1.7.0")]
     [BepInDependency("com.rune580.riskofoptions", "2.8.6")]
     [R2API.Utils.NetworkCompatibility(R2API.Utils.CompatibilityLevel.EveryoneMustHaveMod, R2API.Utils.VersionStrictness.EveryoneNeedSameModVersion)]
     public sealed class BehemothPlugin : BaseUnityPlugin

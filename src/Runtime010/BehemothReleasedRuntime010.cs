@@ -103,7 +103,7 @@ public sealed class BehemothCitizen : MonoBehaviour
                 textures[i * 2 + j] = texture;
             }
             Material material = BehemothAllyTextureMaterial.Create(
-                "Red citizen " + i, textures[i * 2], textures[i * 2 + 1], Color.white, Color.white, false);
+                "Red citizen " + i, textures[i * 2], textures[i * 2 + 1], Color.white, Color.white, false, BehemothAssets.BodyMaterial);
             materials[i] = material;
             go.AddComponent<MeshRenderer>().sharedMaterial = material;
         }

@@ -125,7 +125,7 @@ namespace NormeRix.Behemoth.Runtime010
                     continue;
                 Apply(hurt.healthComponent, point);
             }
-            BehemothFxMessage.Broadcast(BehemothFxKind.ImpactFlash,
+            BehemothFxMessage.Broadcast(BehemothFxKind.Impact,
                 owner, center, normal, 2.5f,
                 BehemothConfig.ExplosionRadius.Value, id, 0, (byte)(direct || !(normal.y > 0.4f) ? 0 : 1));
             Destroy(gameObject);

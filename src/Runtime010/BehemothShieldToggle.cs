@@ -27,7 +27,7 @@ namespace NormeRix.Behemoth.Runtime010 {
             // The key press is ignored while a text field has focus, so typing the key does not
             // toggle the dome.
             var es=EventSystem.current;var selected=es?es.currentSelectedGameObject:null;if(selected&&(selected.GetComponent<InputField>()||selected.GetComponent<TMPro.TMP_InputField>()))return;
-            BehemothSkillRuntime.Begin(body,BehemothCastKind.ShieldToggle,0f,Vector3.forward,false,default(Vector3));
+            BehemothSkillRuntime.Begin(body,BehemothCastKind.ToggleShield,0f,Vector3.forward,false,default(Vector3));
         }
     }
 }

@@ -46,7 +46,7 @@ namespace NormeRix.Behemoth.Runtime010 {
   public override void OnEnter() { base.OnEnter(); if(isAuthority)outer.SetNextStateToMain(); }
  }
  public sealed class BehemothShieldGenerationState : BaseSkillState {
-  public override void OnEnter() { base.OnEnter(); if(isAuthority)BehemothSkillRuntime.Begin(characterBody,BehemothCastKind.ToggleShield,0,GetAimRay().direction); }
+  public override void OnEnter() { base.OnEnter(); if(isAuthority)BehemothSkillRuntime.Begin(characterBody,BehemothCastKind.Storm,0,GetAimRay().direction); }
   public override void FixedUpdate() { base.FixedUpdate(); if(isAuthority&&fixedAge>=.4f)outer.SetNextStateToMain(); }
   public override InterruptPriority GetMinimumInterruptPriority()=>InterruptPriority.PrioritySkill;
  }

@@ -2,6 +2,7 @@ using System;
 using EntityStates;
 using R2API.Networking;
 using R2API.Networking.Interfaces;
+using RoR2;
 using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -523,7 +523,7 @@ namespace NormeRix.Behemoth.Runtime010
                 {
                     NetworkIdentity candidateIdentity =
                         candidate.GetComponent<NetworkIdentity>();
-                    BehemothFxMessage.Broadcast(BehemothFxKind.TitanBeam,
+                    BehemothFxMessage.Broadcast(BehemothFxKind.TitanLightning,
                         body, center, candidate.corePosition,
                         .55f, 1.1f, 0,
                         (uint)(candidateIdentity ? candidateIdentity.netId.Value : 0), 0);

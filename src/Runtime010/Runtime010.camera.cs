@@ -141,9 +141,9 @@ namespace NormeRix.Behemoth.Runtime010 {
         private static bool IsBehemoth(CameraRigController rig) {
             if (!rig || !BehemothApi.IsBehemoth(rig.target)) return false;
             var pilot = rig.target.GetComponent<BehemothPilotController>();
-            // A body whose pilot controller is in any mode but Off doesn't get the giant's camera
+            // A body whose pilot controller is in any mode but Native doesn't get the giant's camera
             // handling.
-            if (pilot && pilot.Mode != BehemothPilotMode.Off) return false;
+            if (pilot && pilot.Mode != BehemothPilotMode.Native) return false;
             var viewer = rig.localUserViewer;
             // Only a rig whose local viewer is the target body itself qualifies.
             return viewer != null && viewer.cachedBody && ReferenceEquals(viewer.cachedBody.gameObject, rig.target);

@@ -550,7 +550,7 @@ internal static class BehemothFortressAssets
             mesh.tangents = tangents;
             Texture2D texture = Texture(Path.Combine(text, fortressSurface.texture));
             Texture2D emission = Texture(Path.Combine(text, fortressSurface.emissionTexture));
-            Material material = ((!(kind == "Hub") || !fortressSurface.name.Equals("glow", StringComparison.OrdinalIgnoreCase)) ? BehemothAllyTextureMaterial.Create("Fortress original " + fortressSurface.name, texture, emission, Color.white, Color.white, fortressSurface.fullBright) : BehemothFxMaterials.Create("Fortress hub original glow", texture, 3005));
+            Material material = ((!(kind == "Hub") || !fortressSurface.name.Equals("glow", StringComparison.OrdinalIgnoreCase)) ? BehemothAllyTextureMaterial.Create("Fortress original " + fortressSurface.name, texture, emission, Color.white, Color.white, fortressSurface.fullBright, BehemothAssets.BodyMaterial) : BehemothFxMaterials.Create("Fortress hub original glow", texture, 3005, true));
             owned.Add(material);
             Transform obj = BehemothAssets.Child(gameObject.transform, fortressSurface.name, Vector3.zero);
             obj.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;

@@ -1,0 +1,62 @@
+// The start: loads the built plug-in the way the mod loader does, lets the game load content, starts a run
+// with the plug-in's survivor as the local player and runs frames, pressing the keys asked.
+// Usage: dotnet run --project example -- [--frames N] [--press KEY@F] [--hold KEY@F-G] [--enemy X,Y,Z]
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using NormeRix.Behemoth.Runtime010;
+using RoR2;
+using UnityEngine;
+
+int frames = 120;
+var held = new List<(KeyCode key, int from, int to)>();
+var enemies = new List<Vector3>();
+for (int i = 0; i < args.Length; i++)
+{
+    string value = i + 1 < args.Length ? args[i + 1] : "";
+    switch (args[i])
+    {
+        case "--frames": frames = int.Parse(value); i++; break;
+        case "--press":
+        case "--hold":
+            var parts = value.Split('@');
+            var span = parts[1].Split('-').Select(int.Parse).ToArray();
+            held.Add((Enum.Parse<KeyCode>(parts[0], true), span[0], args[i] == "--press" ? span[0] : span[^1]));
+            i++; break;
+        case "--enemy":
+            var p = value.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            enemies.Add(new Vector3(p[0], p[1], p[2])); i++; break;
+        default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
+    }
+}
+
+string location = typeof(BehemothPlugin).Assembly.Location;
+string config = Path.Combine(Path.GetDirectoryName(location), "config", BehemothPlugin.Guid + ".cfg");
+var plugin = PluginLoader.Load(typeof(BehemothPlugin), location, config);
+HostLoop.Step();
+GameHost.LoadContent();
+var body = GameHost.StartRun("BehemothBody");
+Console.WriteLine(body ? $"[game] run started with {body.name} at {body.transform.position}" : "[game] run started without a survivor body");
+foreach (var at in enemies) Console.WriteLine($"[game] enemy {GameHost.SpawnMonster(at).name} at {at}");
+
+int chatSeen = Chat.Log.Count; string hud = "";
+for (int frame = 1; frame <= frames; frame++)
+{
+    foreach (var key in held.Select(h => h.key).Distinct())
+    {
+        bool down = held.Any(h => h.key == key && frame >= h.from && frame <= h.to);
+        if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6) Input.SetMouseButton(key - KeyCode.Mouse0, down);
+        else Input.SetKey(key, down);
+    }
+    HostLoop.Step();
+    for (; chatSeen < Chat.Log.Count; chatSeen++) Console.WriteLine($"[chat f{frame}] {Chat.Log[chatSeen]}");
+    string text = string.Join(" | ", GUI.FrameText);
+    if (text != hud) Console.WriteLine($"[hud f{frame}] {text}");
+    hud = text;
+}
+UnityEngine.Object.DestroyImmediate(plugin.gameObject);
+Console.WriteLine($"[game] stopped after {frames} frames");
+return 0;
