@@ -1,6 +1,6 @@
 // The start: loads the built plug-in the way the mod loader does, lets the game load content, starts a run
 // with the plug-in's survivor as the local player and runs frames, pressing the keys asked.
-// Usage: dotnet run --project example -- [--frames N] [--press KEY@F] [--hold KEY@F-G] [--enemy X,Y,Z]
+// Usage: dotnet run --project example -- [--frames N] [--press KEY@F] [--hold KEY@F-G] [--enemy X,Y,Z] [--mouse X,Y@F] [--damage AMOUNT@F]
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,6 +14,8 @@ using UnityEngine;
 int frames = 120;
 var held = new List<(KeyCode key, int from, int to)>();
 var enemies = new List<Vector3>();
+var mouse = new List<(Vector3 at, int frame)>();
+var hits = new List<(float amount, int frame)>();
 for (int i = 0; i < args.Length; i++)
 {
     string value = i + 1 < args.Length ? args[i + 1] : "";
@@ -29,6 +31,12 @@ for (int i = 0; i < args.Length; i++)
         case "--enemy":
             var p = value.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
             enemies.Add(new Vector3(p[0], p[1], p[2])); i++; break;
+        case "--damage":
+            var hit = value.Split('@'); hits.Add((float.Parse(hit[0], CultureInfo.InvariantCulture), int.Parse(hit[1]))); i++; break;
+        case "--mouse":
+            var m = value.Split('@');
+            var xy = m[0].Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            mouse.Add((new Vector3(xy[0], xy[1], 0f), int.Parse(m[1]))); i++; break;
         default: Console.Error.WriteLine("unknown argument " + args[i]); return 2;
     }
 }
@@ -51,6 +59,12 @@ for (int frame = 1; frame <= frames; frame++)
         if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6) Input.SetMouseButton(key - KeyCode.Mouse0, down);
         else Input.SetKey(key, down);
     }
+    foreach (var hit in hits.Where(h => h.frame == frame && body && body.healthComponent.alive))
+    {
+        body.healthComponent.TakeDamage(new DamageInfo { damage = hit.amount, position = body.corePosition });
+        Console.WriteLine($"[game] f{frame}: the world hits {body.name} for {hit.amount}; health {body.healthComponent.health:0}/{body.healthComponent.fullHealth:0}");
+    }
+    foreach (var move in mouse.Where(m => m.frame == frame)) Input.SetMousePosition(move.at);
     HostLoop.Step();
     for (; chatSeen < Chat.Log.Count; chatSeen++) Console.WriteLine($"[chat f{frame}] {Chat.Log[chatSeen]}");
     string text = string.Join(" | ", GUI.FrameText);

@@ -44,6 +44,7 @@ namespace RoR2
             info.sceneDef = sceneDef;
             info.groundNodes = GameAssets.GroundNodes();
             scene.AddComponent<DirectorCore>();
+            scene.AddComponent<GlobalEventManager>();
 
             LocalUserManager.localUsersList.Clear();
             var user = new LocalUser();
@@ -160,6 +161,7 @@ namespace RoR2
             assets["RoR2/DLC1/Common/DLC1.asset"] = dlc1;
             PlayerMaster = Master("PlayerMaster", null, false);
             PlayerMaster.AddComponent<PlayerCharacterMasterController>();
+            PlayerMaster.GetComponent<CharacterMaster>().destroyOnBodyDeath = false;
             MonsterMaster = Master("MonsterMaster", Body("MonsterBody", 0.8f, 2f, 200f, 12f, 6f, true), false);
         }
 

@@ -98,10 +98,8 @@ namespace RoR2
         public enum PlacementMode { Direct, Approximate }
         public PlacementMode placementMode;
         public Vector3 position;
-        public Transform spawnOnTarget;
         public float minDistance, maxDistance;
         public bool preventOverhead;
-        public Vector3 targetPosition => spawnOnTarget ? spawnOnTarget.position : position;
     }
 
     public class DirectorSpawnRequest
@@ -111,7 +109,6 @@ namespace RoR2
         public Xoroshiro128Plus rng;
         public TeamIndex? teamIndexOverride;
         public bool ignoreTeamMemberLimit;
-        public GameObject summonerBodyObject;
         public DirectorSpawnRequest(SpawnCard spawnCard, DirectorPlacementRule placementRule, Xoroshiro128Plus rng)
         { this.spawnCard = spawnCard; this.placementRule = placementRule; this.rng = rng; }
     }
@@ -131,7 +128,7 @@ namespace RoR2
             var team = request.teamIndexOverride ?? TeamIndex.Monster;
             if (!request.ignoreTeamMemberLimit && MasterSummon.TeamFull(team)) return null;
             var rng = request.rng ?? new Xoroshiro128Plus(0);
-            Vector3 center = rule.targetPosition;
+            Vector3 center = rule.position;
             for (int attempt = 0; attempt < 8; attempt++)
             {
                 Vector3 point = center;
@@ -142,7 +139,7 @@ namespace RoR2
                 }
                 if (!Physics.Raycast(point + Vector3.up * 100f, Vector3.down, out RaycastHit hit, 200f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
                 if (rule.preventOverhead && hit.point.y > center.y + 10f) continue;
-                return MasterSummon.Spawn(request.spawnCard.prefab, hit.point, Quaternion.Euler(0f, rng.RangeFloat(0f, 360f), 0f), team, request.summonerBodyObject);
+                return MasterSummon.Spawn(request.spawnCard.prefab, hit.point, Quaternion.Euler(0f, rng.RangeFloat(0f, 360f), 0f), team, null);
             }
             return null;
         }
@@ -172,8 +169,9 @@ namespace RoR2
         internal static bool TeamFull(TeamIndex team)
             => CharacterBody.readOnlyInstancesList.Count(b => b && b.teamComponent && b.teamComponent.teamIndex == team) >= TeamMemberLimit;
 
-        // Instantiates a master prefab (with another body if asked), gives it the team and the summoner's master as owner, and spawns its body
-        // with the feet at footPosition. Returns the master's object (a prefab without a master is still placed).
+        // Instantiates a master prefab (with another body if asked), gives it the team and the summoner's master as
+        // owner, and spawns its body with the feet at footPosition. Returns the master's object (a prefab without a
+        // master is still placed).
         internal static GameObject Spawn(GameObject masterPrefab, Vector3 footPosition, Quaternion rotation, TeamIndex team, GameObject summonerBodyObject, GameObject bodyPrefab = null)
         {
             var go = UnityEngine.Object.Instantiate(masterPrefab, footPosition, rotation);
@@ -203,7 +201,6 @@ namespace RoR2
             public override string ToString() => value.ToString();
         }
         static readonly List<GameObject> masters = new List<GameObject>();
-        public static IEnumerable<GameObject> allMasters => masters.Where(m => m);
 
         public static void Register(GameObject masterPrefab)
         {
@@ -331,17 +328,14 @@ namespace RoR2
     public class CameraModePlayerBasic
     {
         public class InstanceData { public float currentCameraDistance, cameraDistanceVelocity, neutralFov, neutralFovVelocity; }
-        readonly Dictionary<CameraRigController, InstanceData> data = new Dictionary<CameraRigController, InstanceData>();
+        InstanceData data;
         public object DebugGetInstanceData(CameraRigController rig) => Data(rig);
-        internal InstanceData Data(CameraRigController rig)
-        {
-            if (!data.TryGetValue(rig, out var d)) data[rig] = d = new InstanceData { neutralFov = rig.baseFov };
-            return d;
-        }
+        internal InstanceData Data(CameraRigController rig) => data ?? (data = new InstanceData { neutralFov = rig.baseFov });
     }
 
-    // Follows its target from behind: yaw and pitch come from the mouse (starting along the target's facing),
-    // the offset and pivot from the target's CameraTargetParams. Then its scene camera renders.
+    // Follows its target from behind: yaw and pitch come from the mouse (starting along the target's facing, 20°
+    // down so that the aim meets the ground), the offset and pivot from the target's CameraTargetParams. Then its
+    // scene camera renders.
     public class CameraRigController : MonoBehaviour
     {
         static readonly List<CameraRigController> instancesList = new List<CameraRigController>();
@@ -366,10 +360,12 @@ namespace RoR2
 
         internal Quaternion aimRotation { get { Track(); return Quaternion.Euler(pitch, yaw, 0f); } }
 
+        // A rig with a local viewer follows that user's current body.
         void Track()
         {
+            if (localUserViewer != null) { var body = localUserViewer.cachedBody; target = body ? body.gameObject : null; }
             if (tracked == target) return;
-            tracked = target; pitch = 0f; yaw = target ? target.transform.eulerAngles.y : 0f;
+            tracked = target; pitch = 20f; yaw = target ? target.transform.eulerAngles.y : 0f;
         }
 
         void LateUpdate()
@@ -517,9 +513,9 @@ namespace RoR2
 
     public class PurchaseInteraction : MonoBehaviour, IInteractable
     {
-        public string displayNameToken, contextToken;
+        public string displayNameToken;
         public bool available = true;
-        public string GetContextString(Interactor activator) => R2API.LanguageAPI.Get(contextToken) ?? contextToken ?? displayNameToken;
+        public string GetContextString(Interactor activator) => R2API.LanguageAPI.Get(displayNameToken) ?? displayNameToken;
         public Interactability GetInteractability(Interactor activator) => available ? Interactability.Available : Interactability.Disabled;
         public void OnInteractionBegin(Interactor activator)
         {

@@ -103,7 +103,7 @@ namespace UnityEngine
             || ((f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsNotSerialized && !f.IsInitOnly && Storable(f.FieldType));
 
         // Copies the fields the engine would keep (every field of host types; public and [SerializeField] ones of
-        // plug-in types), deep for arrays, lists and serializable classes, re-pointing objects found in the map.
+        // plug-in types), deep for arrays, lists, tables and serializable classes, re-pointing objects found in the map.
         internal static void CopyFields(object src, object dst, Dictionary<Object, Object> map)
         {
             for (var t = src.GetType(); t != null && !coreTypes.Contains(t) && t != typeof(object); t = t.BaseType)
@@ -120,7 +120,7 @@ namespace UnityEngine
             if (t.IsPrimitive || t.IsEnum || v is string || depth > 8) return v;
             if (v is Array a)
             {
-                    if (Plain(t.GetElementType())) return a.Clone();
+                if (Plain(t.GetElementType())) return a.Clone();
                 var r = Array.CreateInstance(t.GetElementType(), a.Length);
                 for (int i = 0; i < a.Length; i++) r.SetValue(Remap(a.GetValue(i), map, depth + 1), i);
                 return r;
@@ -129,6 +129,14 @@ namespace UnityEngine
             {
                 var r = (IList)Activator.CreateInstance(t);
                 foreach (var e in (IList)v) r.Add(Remap(e, map, depth + 1));
+                return r;
+            }
+            if (v is IDictionary || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(HashSet<>)))
+            {
+                var cmp = t.GetProperty("Comparer")?.GetValue(v);
+                var r = cmp != null ? Activator.CreateInstance(t, cmp) : NewInstance(t);
+                if (r is IDictionary rd) foreach (DictionaryEntry e in (IDictionary)v) rd[Remap(e.Key, map, depth + 1)] = Remap(e.Value, map, depth + 1);
+                else { var add = t.GetMethod("Add"); foreach (var e in (IEnumerable)v) add.Invoke(r, new[] { Remap(e, map, depth + 1) }); }
                 return r;
             }
             if (t.IsValueType ? t.Namespace != "System" : t.IsSerializable && !(v is Delegate) && t.Namespace?.StartsWith("System") != true)

@@ -99,7 +99,7 @@ namespace UnityEngine
             pendingDestroy.Clear();
             foreach (var go in GameObject.all.Where(g => g.transform.parent == null).ToArray()) Object.DestroyNow(go);
             GameObject.all.Clear(); behaviours.Clear(); touching.Clear();
-            Time.Reset(); Input.ResetAll();
+            Time.Reset(); Input.ResetAll(); Physics.ResetAll(); AssetBundle.UnloadAllAssetBundles(true);
             Cursor.visible = false; Cursor.lockState = CursorLockMode.Locked;
         }
     }

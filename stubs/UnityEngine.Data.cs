@@ -84,6 +84,7 @@ namespace UnityEngine
             loaded.Add(bundle);
             return bundle;
         }
+        public static void UnloadAllAssetBundles(bool unloadAllObjects) { foreach (var b in loaded.ToArray()) b.Unload(unloadAllObjects); }
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => loaded.Where(b => b).ToArray();
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
         public Object LoadAsset(string name, Type type) => assets.TryGetValue(name, out var a) && a && type.IsInstanceOfType(a) ? a : null;

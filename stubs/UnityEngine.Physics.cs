@@ -166,6 +166,7 @@ namespace UnityEngine
             else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); }
         }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignored.Contains((collider1, collider2));
+        internal static void ResetAll() { ignored.Clear(); gravity = new Vector3(0f, -9.81f, 0f); }
     }
 
     public class Collider : Component
