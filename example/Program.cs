@@ -48,9 +48,12 @@ HostLoop.Step();
 GameHost.LoadContent();
 var body = GameHost.StartRun("BehemothBody");
 Console.WriteLine(body ? $"[game] run started with {body.name} at {body.transform.position}" : "[game] run started without a survivor body");
-foreach (var at in enemies) Console.WriteLine($"[game] enemy {GameHost.SpawnMonster(at).name} at {at}");
+var watched = new List<CharacterBody> { body };
+foreach (var at in enemies) { var enemy = GameHost.SpawnMonster(at); watched.Add(enemy); Console.WriteLine($"[game] enemy {enemy.name} at {at}"); }
+var health = watched.Select(b => b.healthComponent.health).ToList();
 
 int chatSeen = Chat.Log.Count; string hud = "";
+var buffs = new Dictionary<CharacterBody, string>();
 for (int frame = 1; frame <= frames; frame++)
 {
     foreach (var key in held.Select(h => h.key).Distinct())
@@ -66,11 +69,26 @@ for (int frame = 1; frame <= frames; frame++)
     }
     foreach (var move in mouse.Where(m => m.frame == frame)) Input.SetMousePosition(move.at);
     HostLoop.Step();
+    var player = LocalUserManager.GetFirstLocalUser().cachedBody;
+    if (player && player != body) { Console.WriteLine($"[game] f{frame}: the local player is now {player.name}"); body = watched[0] = player; health[0] = player.healthComponent.health; }
     for (; chatSeen < Chat.Log.Count; chatSeen++) Console.WriteLine($"[chat f{frame}] {Chat.Log[chatSeen]}");
+    for (int w = 0; w < watched.Count; w++)
+    {
+        float now = watched[w] ? watched[w].healthComponent.health : 0f;
+        if (now < health[w] - 0.5f || now <= 0f && health[w] > 0f) Console.WriteLine($"[game] f{frame}: #{w} {(w == 0 ? "player" : "enemy")} health {health[w]:0} -> {now:0}{(now <= 0f ? " (dead)" : "")}");
+        health[w] = now;
+    }
+    foreach (var b in CharacterBody.readOnlyInstancesList.ToArray())
+    {
+        string now = string.Join(", ", Enumerable.Range(0, BuffCatalog.buffCount).Where(i => b.GetBuffCount((BuffIndex)i) > 0).Select(i => BuffCatalog.GetBuffDef((BuffIndex)i).name));
+        if (buffs.TryGetValue(b, out var before) ? before != now : now != "") Console.WriteLine($"[game] f{frame}: {b.name} buffs: {(now == "" ? "none" : now)}");
+        buffs[b] = now;
+    }
     string text = string.Join(" | ", GUI.FrameText);
     if (text != hud) Console.WriteLine($"[hud f{frame}] {text}");
     hud = text;
 }
+if (body) Console.WriteLine($"[game] {body.name} at {body.transform.position}, hull facing {(body.modelLocator ? body.modelLocator.modelBaseTransform : body.transform).eulerAngles.y:0} deg");
 UnityEngine.Object.DestroyImmediate(plugin.gameObject);
 Console.WriteLine($"[game] stopped after {frames} frames");
 return 0;

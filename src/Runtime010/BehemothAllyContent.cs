@@ -293,10 +293,10 @@ internal static class BehemothAllyFx
         // For a hash in [0,1], this yields 1–4. For example, 0.5 × 3.999 = 1.9995 gives variant 2.
         int variant = 1 + (int)(BehemothRules.LightningHash(message.Id, 77) * 3.999f);
         BehemothAudio.Play(type == BehemothAllyKind.Megaron ? "TankFire" : type == BehemothAllyKind.Artillery ? "AllyArtilleryFire" : type == BehemothAllyKind.Turret ? "AllyTurretFire" : type == BehemothAllyKind.Skirmisher ? "AllyLightFire" : "AllyCannon" + variant, message.Position, volume: 0.65f);
-        // For turrets, End is the hit point, so the direction is taken from Position to End.
-        var direction = type == BehemothAllyKind.Turret ? (message.End - message.Position).normalized : message.End.normalized;
+        // For skirmisher bullets, End is the hit point, so the direction is taken from Position to End.
+        var direction = type == BehemothAllyKind.Skirmisher ? (message.End - message.Position).normalized : message.End.normalized;
         BehemothAllyProjectileVfx.Muzzle(message.Position, direction, type, message.Id);
-        if (type == BehemothAllyKind.Turret)
+        if (type == BehemothAllyKind.Skirmisher)
         {
             var bolt = new GameObject("Ally white laser bolt");
             var outer = BehemothFx.Line(bolt.transform, 0.24f, new Color(4f, 0.035f, 0.02f, 0.55f), new Color(1f, .02f, .01f, 0f));

@@ -65,7 +65,7 @@ namespace NormeRix.Behemoth.Runtime010
             Slider(BehemothVoidSettings.VoidInterval, 15, 300);
             Slider(BehemothVoidSettings.VoidChance, 0, 100);
             Slider(BehemothVoidSettings.VoidGold, 0, 1000);
-            Volume(BehemothSupportSettings.HubVolume);
+            Slider(BehemothSupportSettings.HubVolume, 0, 100);
             Volume(BehemothConfig.EffectsPercent);
             Volume(BehemothConfig.EnginePercent);
             Volume(BehemothConfig.LightningPercent);
