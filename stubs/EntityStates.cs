@@ -7,7 +7,7 @@ using UnityEngine.Networking;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Death = 7 }
 
     public struct SerializableEntityStateType
     {

@@ -132,7 +132,7 @@ namespace R2API
 
 namespace R2API.Utils
 {
-    public enum CompatibilityLevel { NoNeedForSync, EveryoneMustHaveMod }
+    public enum CompatibilityLevel { EveryoneMustHaveMod = 1 }
     public enum VersionStrictness { DifferentModVersionsAreOk, EveryoneNeedSameModVersion }
 
     [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)]

@@ -13,12 +13,12 @@ using UnityEngine.Rendering;
 
 namespace RoR2
 {
-    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Lunar = 3, Void = 4, Count = 5 }
-    public enum HullClassification { Human, Golem, BeetleQueen, Count }
-    public enum VisibilityLevel { Invisible, Cloaked, Revealed, Visible }
-    public enum DamageColorIndex : byte { Default, Poison, Hopoo, Bleed, Heal, WeakPoint, Item }
+    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Void = 4 }
+    public enum HullClassification { }
+    public enum VisibilityLevel { Revealed = 2, Visible = 3 }
+    public enum DamageColorIndex : byte { Default, Bleed = 3 }
     [Flags] public enum DamageType : uint { Generic = 0, VoidDeath = 1 << 16 }
-    public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, AlwaysHitSelf }
+    public enum AttackerFiltering { AlwaysHit = 1, NeverHitSelf, AlwaysHitSelf }
     public enum BuffIndex { None = -1 }
 
     public struct DamageTypeCombo
@@ -94,7 +94,7 @@ namespace RoR2
     // ---- bodies ----
     public class CharacterBody : NetworkBehaviour
     {
-        [Flags] public enum BodyFlags : uint { None = 0, IgnoreFallDamage = 1, Mechanical = 2 }
+        [Flags] public enum BodyFlags : uint { IgnoreFallDamage = 1, Mechanical = 2 }
         public struct TimedBuff { public BuffIndex buffIndex; public float timer; }
 
         static readonly List<CharacterBody> instances = new List<CharacterBody>();

@@ -13,8 +13,8 @@ namespace RoR2.CharacterAI
     {
         public enum TargetType { CurrentEnemy, NearestFriendlyInSkillRange, CurrentLeader, Custom }
         public enum MovementType { Stop, ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget }
-        public enum AimType { None, AtMoveTarget, AtCurrentEnemy, AtCurrentLeader, MoveDirection }
-        public enum ButtonPressType { Hold, Abstain, TapContinuous }
+        public enum AimType { AtMoveTarget = 1, AtCurrentEnemy, AtCurrentLeader, MoveDirection }
+        public enum ButtonPressType { Hold, TapContinuous = 2 }
         public string customName = "";
         public SkillSlot skillSlot = SkillSlot.None;
         public bool requireSkillReady, selectionRequiresTargetLoS, activationRequiresTargetLoS, ignoreNodeGraph, shouldSprint;

@@ -150,7 +150,7 @@ namespace RoR2
 
     public class GenericSkill : MonoBehaviour
     {
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Network, Contextual }
+        public enum SkillOverridePriority { Contextual = 4 }
         sealed class Override { public object source; public SkillDef skillDef; public SkillOverridePriority priority; }
 
         [SerializeField] SkillFamily _skillFamily;

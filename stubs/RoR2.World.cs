@@ -37,7 +37,7 @@ namespace RoR2
         }
     }
 
-    public enum SceneType { Invalid = -1, Menu, Stage, Cutscene, Intermission }
+    public enum SceneType { Stage = 1 }
 
     public class SceneDef : ScriptableObject
     {
@@ -95,7 +95,7 @@ namespace RoR2
 
     public class DirectorPlacementRule
     {
-        public enum PlacementMode { Direct, Approximate }
+        public enum PlacementMode { Approximate = 1 }
         public PlacementMode placementMode;
         public Vector3 position;
         public float minDistance, maxDistance;

@@ -10,7 +10,7 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+    public enum AudioRolloffMode { Linear = 1 }
 
     public sealed class AudioClip : Object
     {

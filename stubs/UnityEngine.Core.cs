@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontSave = 52, HideAndDontSave = 61 }
     public enum Space { World = 0, Self = 1 }
     public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
 
@@ -572,7 +572,7 @@ namespace UnityEngine
             s[i] = size - ps[i] * (anchorMax[i] - anchorMin[i]); sizeDelta = s;
         }
         internal void CopyRectTo(RectTransform d) { d.anchorMin = anchorMin; d.anchorMax = anchorMax; d.pivot = pivot; d.sizeDelta = sizeDelta; }
-        public enum Axis { Horizontal = 0, Vertical = 1 }
+        public enum Axis { }
     }
 
     public static class Debug

@@ -155,7 +155,7 @@ namespace UnityEngine
         public static bool anyKeyDown => held.Any(k => !before.Contains(k));
     }
 
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
     public static class Cursor
     {
         // The game hides and locks the cursor during play; menus show it. The stand-in starts in play.

@@ -571,7 +571,7 @@ namespace UnityEngine
 
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
     public struct GradientAlphaKey { public float alpha, time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
-    public enum GradientMode { Blend = 0, Fixed = 1 }
+    public enum GradientMode { Fixed = 1 }
 
     public class Gradient
     {

@@ -7,30 +7,30 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
+    public enum CullMode { Off = 0, Back = 2 }
+    public enum IndexFormat { UInt32 = 1 }
+    public enum CompareFunction { LessEqual = 4, Always = 8 }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20, DXT1 = 10, DXT5 = 12 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None = 0 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemCullingMode { Automatic = 0, PauseAndCatchup = 1, Pause = 2, AlwaysSimulate = 3 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3 }
-    public enum HumanBodyBones { Hips = 0, LeftUpperLeg = 1, RightUpperLeg = 2, LeftLowerLeg = 3, RightLowerLeg = 4, LeftFoot = 5, RightFoot = 6, Spine = 7, Chest = 8, Neck = 9, Head = 10 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1 }
+    public enum ParticleSystemCullingMode { AlwaysSimulate = 3 }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Circle = 10 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1 }
+    public enum HumanBodyBones { LeftUpperLeg = 1, RightUpperLeg = 2, LeftLowerLeg = 3, RightLowerLeg = 4 }
 
     // Named shader values (materials and property blocks); lists rather than a dictionary so that cloning copies them.
     [Serializable]
