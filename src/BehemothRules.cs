@@ -324,7 +324,7 @@ namespace NormeRix.Behemoth
             for(int a=0;a<3;a++)
             {
                 // Returns after Destroy so no later anchor read touches a missing one this frame.
-                if(!tips[a]){UnityEngine.Object.Destroy(gameObject);return;}
+                if(!tips[a]||!tips[(a+1)%3]){UnityEngine.Object.Destroy(gameObject);return;}
                 var tip=tips[a].position;
                 cores[a].transform.position=tip;
                 cores[a].transform.localScale=UnityEngine.Vector3.one*(

@@ -74,7 +74,7 @@ namespace NormeRix.Behemoth
             {
                 // Destroying after a tip is lost stops later reads of it on this frame or the
                 // next.
-                if (!tips[i]) { UnityEngine.Object.Destroy(gameObject); return; }
+                if (!tips[i] || !tips[(i + 1) % 3]) { UnityEngine.Object.Destroy(gameObject); return; }
                 Vector3 point = tips[i].position;
                 cores[i].transform.position = point;
                 cores[i].transform.localScale = Vector3.one * (0.3f + progress * 1.6f)
