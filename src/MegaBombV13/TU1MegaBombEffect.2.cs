@@ -212,9 +212,7 @@ namespace NormeRix.Behemoth.MegaBombV13
             // 10 gives 10 × .88 / .918 ≈ 9.59.
             Scale(_inner, frame.BlueRadius * .88f / .918f, frame.BlueHeight * .85f / .413f, frame.BlueRadius * .88f / .918f);
             Appearance(_outerRenderer, new Color(.035f, .12f, 1f, frame.BlueAlpha), new Vector2(0f, -time * .9f));
-            // Alpha is zero, so Appearance always hides the inner wall; only its scale is kept in
-            // step.
-            Appearance(_innerRenderer, new Color(.06f, .07f, 1f, 0f), new Vector2(time * .1f, -time * .7f));
+            Appearance(_innerRenderer, new Color(.06f, .07f, 1f, frame.BlueAlpha), new Vector2(time * .1f, -time * .7f));
             Scale(_ground, frame.GroundRadius, frame.GroundHeight, frame.GroundRadius);
             Appearance(_groundRenderer, new Color(1.1f,1.1f,1.02f, frame.GroundAlpha), new Vector2(-time * .18f, -time * .8f));
             Scale(_collar, frame.GroundRadius * .98f, frame.GroundHeight * 1.5f, frame.GroundRadius * .98f);

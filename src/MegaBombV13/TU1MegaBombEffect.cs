@@ -210,7 +210,7 @@ namespace NormeRix.Behemoth.MegaBombV13
             // radius of about 9.59.
             Scale(_inner,f.BlueRadius*.88f/.918f,f.BlueHeight*.85f/.413f,f.BlueRadius*.88f/.918f);
             Appearance(_outerRenderer,new Color(.035f,.12f,1f,f.BlueAlpha),new Vector2(0f,-time*.9f));
-            Appearance(_innerRenderer,new Color(.06f,.07f,1f,0f),new Vector2(time*.1f,-time*.7f));
+            Appearance(_innerRenderer,new Color(.06f,.07f,1f,f.BlueAlpha),new Vector2(time*.1f,-time*.7f));
 
             Scale(_ground,f.GroundRadius,f.GroundHeight,f.GroundRadius);
             Appearance(_groundRenderer,new Color(1.1f,1.1f,1.02f,f.GroundAlpha),new Vector2(-time*.18f,-time*.8f));
