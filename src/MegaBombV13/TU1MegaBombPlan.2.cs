@@ -134,7 +134,7 @@ namespace NormeRix.Behemoth.MegaBombV13 {
                 * Mix(1, LowerHeightScale, start);
             // The upper cloud sits on the lower cloud's top. UpperCentre is the cloud's middle, so
             // half of UpperHeights is taken off to get its base.
-            float topH = lowH;
+            float topH = lowH * 2f;
             float centre = Curve(t, UpperCentre)
                 - Curve(t, UpperHeights) * .5f + topH;
             // Plateau blends the column from its keyframed height to reaching 7 units past the
@@ -431,7 +431,7 @@ namespace NormeRix.Behemoth.MegaBombV13 {
                 cycle = (float)Math.Floor(u / lifetime),
                 age = u - cycle * lifetime, birth = time - age,
                 p = age / lifetime;
-            float n = Noise(slot, (int)cycle + seed + kind * 73),
+            float n = Noise(slot, (kind == 6 ? 0 : (int)cycle) + seed + kind * 73),
                 phi = n * (float)Math.PI * 2;
             // f is the frame now and g is the frame at the particle's birth. Some kinds anchor to
             // where the cloud was when they spawned.
