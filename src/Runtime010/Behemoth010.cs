@@ -23,7 +23,7 @@ namespace NormeRix.Behemoth.Runtime010 {
         internal ulong Seed; internal uint Run; internal uint Stage; internal string Scene;
         internal static BehemothCastScope Current {
             get {
-                Run run = Run.instance;
+                Run run = global::RoR2.Run.instance;
                 NetworkIdentity id = run ? run.GetComponent<NetworkIdentity>() : null;
                 // With no run, every field is 0 and Scene is empty rather than null.
                 return new BehemothCastScope {
