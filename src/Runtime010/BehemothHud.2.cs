@@ -6,7 +6,7 @@ namespace NormeRix.Behemoth.Runtime010 {
         internal BehemothHudMesh Data;
         internal Texture Texture;
         public override Texture mainTexture => Texture ? Texture : Texture2D.whiteTexture;
-        public override void OnPopulateMesh(VertexHelper helper) {
+        protected override void OnPopulateMesh(VertexHelper helper) {
             helper.Clear();
             if (Data == null) return;
             // Mesh vertices are in units of the rect, so scaling by its width and height fits the
@@ -24,7 +24,7 @@ namespace NormeRix.Behemoth.Runtime010 {
         /// The sweep changes with time, so the mesh is rebuilt every frame.
         /// </summary>
         private void Update() { SetVerticesDirty(); }
-        public override void OnPopulateMesh(VertexHelper helper) {
+        protected override void OnPopulateMesh(VertexHelper helper) {
             helper.Clear();
             // A radius of 0.49 of the width keeps the sweep just inside the disc edge.
             var radius = rectTransform.rect.width * 0.49f;
