@@ -90,6 +90,20 @@ namespace NormeRix.Behemoth.Tests
         });
 
         [Fact]
+        public void AVehicleFallenOutOfTheMapPutsThePilotAtTheLastSafeExit() => Run(body =>
+        {
+            Assert.True(BehemothDeploymentManager.Instance.Place(body, BehemothAllyKind.Medium, new Vector3(25f, 0f, 5f)));
+            var tank = Allies(BehemothAllyKind.Medium).Single();
+            var pilot = Citizen();
+            PluginHost.Press(KeyCode.E, 3);
+            Place(tank, new Vector3(200f, 0f, 200f)); PluginHost.Step(70);
+            Assert.True(BehemothPilotingManager.ExitPoint(tank, pilot, out Vector3 safe));
+            Place(tank, new Vector3(200f, -400f, 200f)); PluginHost.Step(3);
+            Assert.Equal(BehemothPilotMode.OnFoot, pilot.GetComponent<BehemothPilotController>().Mode);
+            Assert.True((pilot.transform.position - safe).magnitude < 1f);
+        });
+
+        [Fact]
         public void DrivenArtilleryFiresOnlyAtTheEnemyLockedOnScreen() => Run(body =>
         {
             var pilot = Citizen();

@@ -272,7 +272,9 @@ public sealed class BehemothPilotController : MonoBehaviour
         CharacterBody previousVehicle = Vehicle; Vector3 previousExit = safeExit;
         // The exit is recomputed from the vehicle's current spot; a forced eject falls back to the
         // last safe exit, or to 2 m above the pilot if there never was one.
-        bool current = previousVehicle && BehemothPilotingManager.ExitPoint(previousVehicle, body, out previousExit);
+        Vector3 currentExit = default;
+        bool current = previousVehicle && BehemothPilotingManager.ExitPoint(previousVehicle, body, out currentExit);
+        if (current) previousExit = currentExit;
         if (!current && !forced) { Reject("No clear ground at least 25 m away. Move the vehicle to an open area."); return; }
         if (!current && !hasSafe) previousExit = transform.position + Vector3.up * 2f;
         // The seat reservation is dropped only when the body actually left the vehicle.
