@@ -258,6 +258,10 @@ namespace NormeRix.Behemoth.Tests
             var blocked = BehemothTeleportPlacement.Evaluate(body, new Vector3(20, 0, 0));
             Assert.Equal(BehemothPlacementCode.Blocked, blocked.Code);
             Assert.Equal("BLOCKED — the movement capsule cannot fit here", blocked.Message);
+            // Aimed at a wall, the point steps back off its face onto the floor in front.
+            var wall = new GameObject("wall") { layer = LayerIndex.world.intVal }.AddComponent<BoxCollider>();
+            wall.transform.position = new Vector3(40, 10, 0); wall.size = new Vector3(2, 20, 40);
+            Assert.InRange(BehemothTeleportPlacement.FromAim(body, new Ray(new Vector3(0, 2, 0), Vector3.right)).Surface.x, 38f, 39f);
         }
 
         [Fact]

@@ -336,7 +336,7 @@ namespace NormeRix.Behemoth.Runtime010 {
    // On a wall-like hit, step 0.5 m back along the horizontal normal, then search down from up to
    // 8 m above for a walkable floor. If none is found, the original point goes to Evaluate and is
    // reported there.
-   if (hit.normal.y < .55f) { point -= new Vector3(hit.normal.x, 0, hit.normal.z) * .5f; float dropDistance = Mathf.Min(8f, BehemothConfig.Height * .65f); if (Ground(body, point + Vector3.up * dropDistance, dropDistance + 1f, out hit) && hit.normal.y >= .55f) point = hit.point; }
+   if (hit.normal.y < .55f) { point += new Vector3(hit.normal.x, 0, hit.normal.z) * .5f; float dropDistance = Mathf.Min(8f, BehemothConfig.Height * .65f); if (Ground(body, point + Vector3.up * dropDistance, dropDistance + 1f, out hit) && hit.normal.y >= .55f) point = hit.point; }
    return Evaluate(body, point);
   }
  }

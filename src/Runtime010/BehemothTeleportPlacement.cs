@@ -147,7 +147,7 @@ namespace NormeRix.Behemoth.Runtime010 {
             // A steep hit, such as a wall, is pushed 0.5 m back off the surface and resnapped to
             // level floor below when one is within reach.
             if (hit.normal.y < 0.55f) {
-                basePoint -= new Vector3(hit.normal.x, 0f, hit.normal.z) * 0.5f;
+                basePoint += new Vector3(hit.normal.x, 0f, hit.normal.z) * 0.5f;
                 // The probe starts at most 8 m up and searches 1 m further, so it can reach floor
                 // just below the wall hit.
                 float probeDistance = Mathf.Min(8f, BehemothConfig.Height * 0.65f);
