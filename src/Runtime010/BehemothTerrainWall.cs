@@ -33,6 +33,8 @@ namespace NormeRix.Behemoth.Runtime010
         readonly Queue<Vector2Int> order = new Queue<Vector2Int>();
         ParticleSystem spray;
         ParticleSystem.Particle[] particles;
+        Dictionary<uint, float> sprayOffsets = new Dictionary<uint, float>();
+        Dictionary<uint, float> sprayNext = new Dictionary<uint, float>();
         float baseline;
         int frame = -1;
 
@@ -131,8 +133,8 @@ namespace NormeRix.Behemoth.Runtime010
         }
 
         /// <summary>
-        /// The particle pass offsets each particle from its current position rather than from a
-        /// stored basis, so this guard keeps the offset from being added twice within one rendered
+        /// The particle pass offsets each particle from its current position, less the offset it
+        /// was last given, so this guard keeps the offset from being added twice within one rendered
         /// frame.
         /// </summary>
         void LateUpdate()
@@ -165,8 +167,20 @@ namespace NormeRix.Behemoth.Runtime010
                 // The buffer was sized from maxParticles when Begin ran, so particles beyond that
                 // count are not read.
                 int live = spray.GetParticles(particles);
+                sprayNext.Clear();
                 for (int i = 0; i < live; i++)
-                    particles[i].position = Follow(spray.transform, particles[i].position);
+                {
+                    Vector3 world = spray.transform.TransformPoint(particles[i].position);
+                    uint seed = particles[i].randomSeed;
+                    if (sprayOffsets.TryGetValue(seed, out float applied)) world.y -= applied;
+                    float offset = Ground(world) - baseline;
+                    world.y += offset;
+                    sprayNext[seed] = offset;
+                    particles[i].position = spray.transform.InverseTransformPoint(world);
+                }
+                Dictionary<uint, float> swap = sprayOffsets;
+                sprayOffsets = sprayNext;
+                sprayNext = swap;
                 spray.SetParticles(particles, live);
             }
         }
