@@ -48,6 +48,7 @@ public sealed class BehemothTerrainWall : MonoBehaviour {
     readonly Dictionary<Vector2Int, float> heights = new Dictionary<Vector2Int, float>();
     readonly Queue<Vector2Int> order = new Queue<Vector2Int>();
     int frame = -1; float baseline; ParticleSystem spray; ParticleSystem.Particle[] particles;
+    Dictionary<uint, float> sprayOffsets = new Dictionary<uint, float>(), sprayNext = new Dictionary<uint, float>();
     internal void Begin() {
         baseline = transform.position.y;
         foreach (string path in new[] { "Subtype5_A/Continuous_White_Wave", "Subtype5_A/BLAST_COLLAR" }) {
@@ -73,6 +74,11 @@ public sealed class BehemothTerrainWall : MonoBehaviour {
         return Mathf.Lerp(Mathf.Lerp(Sample(x, z), Sample(x + 1, z), gx - x), Mathf.Lerp(Sample(x, z + 1), Sample(x + 1, z + 1), gx - x), gz - z);
     }
     Vector3 Follow(Transform owner, Vector3 point) { Vector3 world = owner.TransformPoint(point); world.y += Ground(world) - baseline; return owner.InverseTransformPoint(world); }
+    Vector3 FollowSpray(uint seed, Vector3 point) {
+        Vector3 world = spray.transform.TransformPoint(point); sprayOffsets.TryGetValue(seed, out float applied);
+        float offset = Ground(world) - baseline; world.y += offset - applied; sprayNext[seed] = offset;
+        return spray.transform.InverseTransformPoint(world);
+    }
     void LateUpdate() {
         if (frame == Time.frameCount) return; frame = Time.frameCount;
         foreach (Surface s in surfaces) {
@@ -80,7 +86,7 @@ public sealed class BehemothTerrainWall : MonoBehaviour {
             for (int i = 0; i < s.Basis.Length; i++) s.Output[i] = Follow(s.Filter.transform, s.Basis[i]);
             s.Mesh.vertices = s.Output; s.Mesh.RecalculateBounds(); s.Mesh.RecalculateNormals();
         }
-        if (spray && particles != null) { int count = spray.GetParticles(particles); for (int i = 0; i < count; i++) particles[i].position = Follow(spray.transform, particles[i].position); spray.SetParticles(particles,count); }
+        if (spray && particles != null) { int count = spray.GetParticles(particles); sprayNext.Clear(); for (int i = 0; i < count; i++) particles[i].position = FollowSpray(particles[i].randomSeed, particles[i].position); spray.SetParticles(particles,count); var swap = sprayOffsets; sprayOffsets = sprayNext; sprayNext = swap; }
     }
     void OnDestroy() { foreach (Surface s in surfaces) { if (s.Filter && s.Filter.sharedMesh == s.Mesh) s.Filter.sharedMesh = s.Original; if (s.Mesh) UnityEngine.Object.Destroy(s.Mesh); } surfaces.Clear(); heights.Clear(); order.Clear(); }
 }
