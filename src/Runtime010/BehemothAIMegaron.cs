@@ -22,7 +22,7 @@ public sealed class BehemothAIMegaron : MonoBehaviour {
  /// Compares squared distances against range squared and returns the nearest hostile, or null when
  /// none is inside range.
  /// </summary>
- CharacterBody NearbyEnemy(float range){ CharacterBody the=null; float best=range*range; foreach(var candidate in CharacterBody.readOnlyInstancesList){ if(!BehemothAllyTargeting.Hostile(body,candidate))continue; float d=(candidate.corePosition-body.corePosition).sqrMagnitude; if(d<best){best=d;the=candidate;}} return the; }
+ CharacterBody NearbyEnemy(float range){ CharacterBody nearest=null; float best=range*range; foreach(var candidate in CharacterBody.readOnlyInstancesList){ if(!BehemothAllyTargeting.Hostile(body,candidate))continue; float d=(candidate.corePosition-body.corePosition).sqrMagnitude; if(d<best){best=d;nearest=candidate;}} return nearest; }
  void FixedUpdate(){
   // Runs only on the server and only for a living Megaron ally.
   if(!NetworkServer.active||!Run.instance||!body||!unit||unit.Kind!=BehemothAllyKind.Megaron||!body.healthComponent||!body.healthComponent.alive)return;
@@ -101,7 +101,7 @@ public sealed class BehemothAIMegaronStorm : MonoBehaviour {
  internal static void Launch(CharacterBody body){if(!NetworkServer.active||!body)return;var host=new GameObject("Megaron server tracking storm").AddComponent<BehemothAIMegaronStorm>();host.owner=body;host.crit=body.RollCrit();var seen=new System.Collections.Generic.HashSet<HealthComponent>();var tips=BehemothAIMegaron.Tips(body);BehemothFxMessage.Broadcast(BehemothFxKind.AllyMegaronStop,body,body.corePosition,Vector3.zero,0,0,0,0,0);
    // One bolt per health component; emitters cycle 0, 1, 2, a missing tip falls back to 6 m above
    // the core, and a target without a network identity is sent as 0.
-   foreach(var enemy in CharacterBody.readOnlyInstancesList){if(!enemy)continue;if(!host.InRange(enemy.healthComponent)||!seen.Add(enemy.healthComponent))continue;byte emitter=(byte)(host.targets.Count%3);var identity=enemy.GetComponent<NetworkIdentity>();var start=tips!=null&&tips[emitter]?tips[emitter].position:body.corePosition+Vector3.up*6f;uint id=BehemothFxMessage.Broadcast(BehemothFxKind.AllyMegaronLaunch,body,start,enemy.corePosition,0.65f,12,0,identity?(uint)identity.netId.Value:0,emitter);host.targets.Add(new Target{Health=enemy.healthComponent,Id=id,Emitter=emitter});}
+   foreach(var enemy in CharacterBody.readOnlyInstancesList){if(!enemy)continue;if(!host.InRange(enemy.healthComponent)||!seen.Add(enemy.healthComponent))continue;byte emitter=(byte)(host.targets.Count%3);var identity=enemy.GetComponent<NetworkIdentity>();var start=tips!=null&&tips[emitter]?tips[emitter].position:body.corePosition+Vector3.up*6f;uint id=BehemothFxMessage.Broadcast(BehemothFxKind.AllyMegaronLaunch,body,start,enemy.corePosition,0.65f,12,0,identity?identity.netId.Value:0,emitter);host.targets.Add(new Target{Health=enemy.healthComponent,Id=id,Emitter=emitter});}
   BehemothFxMessage.Broadcast(BehemothFxKind.AllyMegaronDischarge,body,body.transform.position,Vector3.zero,BehemothFxPlan.LightningLife,BehemothAllyAssets.Data[BehemothAllyKind.Megaron].width*.5f,0,0,0);
    // With no targets the storm detonates at once; finished is set first so OnDestroy sends no
    // cancels.

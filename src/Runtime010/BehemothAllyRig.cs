@@ -139,11 +139,11 @@ namespace NormeRix.Behemoth.Runtime010
                 }
             }
             var delta = transform.position - wheelLast;
-            bool air2 = kind == 0 || kind == BehemothAllyKind.DropZone;
+            bool airKind = kind == 0 || kind == BehemothAllyKind.DropZone;
             // A step between about 0.003 and 5 units turns the hull toward the direction of motion
             // at 75% of the turret yaw rate. Larger jumps count as teleports. Air kinds keep their
             // yaw.
-            if (!air2 && delta.sqrMagnitude > 1e-5f && delta.sqrMagnitude < 25)
+            if (!airKind && delta.sqrMagnitude > 1e-5f && delta.sqrMagnitude < 25)
             {
                 var flat = delta; flat.y = 0;
                 if (flat.sqrMagnitude > 0.001f)

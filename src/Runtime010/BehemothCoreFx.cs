@@ -149,16 +149,16 @@ internal static class BehemothCoreFx {
 		countdown.Synchronize(message.Age);
 		// Messages at age 50 or later also start the voice, in case the Voice message was missed.
 		// PlayVoice plays it once per core and skips ahead; at age 52 it starts 2 s in.
-		if (message.Age >= 50.0f) PlayVoice(message);
+		if (message.Age >= BehemothCoreRules.Countdown) PlayVoice(message);
 	}
 
 	internal static void PlayVoice(BehemothCoreMessage message) {
 		// Nothing plays once the age reaches 50 plus voiceSeconds, since the cue would already
 		// have ended.
-		if (message.Age >= 50.0f + BehemothCorePlan.Data.voiceSeconds ||
+		if (message.Age >= BehemothCoreRules.Countdown + BehemothCorePlan.Data.voiceSeconds ||
 				!voiced.Add(message.Core)) return;
 		Sound("CoreDetonate", message.Position, 1.0f,
-			Mathf.Max(0.0f, message.Age - 50.0f));
+			Mathf.Max(0.0f, message.Age - BehemothCoreRules.Countdown));
 	}
 
 	private static void Sound(string cue, Vector3 position, float gain, float offset = 0.0f) {
@@ -205,7 +205,7 @@ internal static class BehemothCoreFx {
 			if (zone == null) continue;
 			GUI.color = new Color(1.0f, 0.30f, 0.17f, 1.0f);
 			// The age is rounded up, so an age of 47.2 shows "3 s".
-			var seconds = zone.Age < 50.0f ? Mathf.CeilToInt(50.0f - zone.Age).ToString() + " s" : "DETONATE";
+			var seconds = zone.Age < BehemothCoreRules.Countdown ? Mathf.CeilToInt(BehemothCoreRules.Countdown - zone.Age).ToString() + " s" : "DETONATE";
 			GUI.Box(new Rect(left, top + row++ * 42.0f, width, 40.0f), "CORE MELTDOWN — " + seconds + "  |  250 m BLAST  |  FRIENDLY FIRE", style);
 			var localPlayer = 0;
 			foreach (var user in LocalUserManager.readOnlyLocalUsersList) {
@@ -353,7 +353,7 @@ public sealed class BehemothCoreManager : MonoBehaviour {
 		var driver = body.GetComponent<BehemothBodyDriver>();
 		var identity = body.GetComponent<NetworkIdentity>();
 		var entry = new Entry {
-			Id = ++nextCore, OwnerId = (uint)(identity ? identity.netId.Value : 0U),
+			Id = ++nextCore, OwnerId = identity ? identity.netId.Value : 0U,
 			Body = body, Master = body.master, Run = Run.instance,
 			Scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle,
 			SceneName = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name,
@@ -433,7 +433,7 @@ public sealed class BehemothCoreManager : MonoBehaviour {
 				Broadcast(entry, BehemothCoreKind.Explosion);
 				try {
 					BehemothMegaBombWallDamage.Start(
-						entry.Body, entry.Position, entry.Damage / 500.0f,
+						entry.Body, entry.Position, entry.Damage / BehemothCoreRules.DamageCoefficient,
 						2.0f, entry.Team,
 						true, entry.Master);
 				}

@@ -121,22 +121,22 @@ public sealed class BehemothDeploymentManager : MonoBehaviour
         return false;
     }
     /// <summary>
-    /// The unit being configured is not yet in entries, so it is not counted. scouts receives the
-    /// number of counted units whose IsScout is false; for_ receives all counted units.
+    /// The unit being configured is not yet in entries, so it is not counted. guards receives the
+    /// number of counted units whose IsScout is false; count receives all counted units.
     /// </summary>
     private void ConfigureOrders(RoR2.CharacterMaster master, RoR2.CharacterMaster owner, BehemothAllyKind kind)
     {
         var body = master ? master.GetBody() : null;
         var ctrl = body ? body.GetComponent<BehemothAllyOrders>() : null;
         if (!ctrl) return;
-        int scouts = 0, for_ = 0;
+        int guards = 0, count = 0;
         foreach (var e in entries.Where(e => ReferenceEquals(e.Owner, owner) && Occupied(e)))
         {
             var b = e.Master.GetBody();
             var o = b ? b.GetComponent<BehemothAllyOrders>() : null;
-            if (o) { for_++; if (!o.IsScout) scouts++; }
+            if (o) { count++; if (!o.IsScout) guards++; }
         }
-        ctrl.Configure(owner, BehemothAllyOrderRules.Scout(kind, scouts), for_);
+        ctrl.Configure(owner, BehemothAllyOrderRules.Scout(kind, guards), count);
     }
     /// <summary>
     /// Returns null when the game cannot spawn; callers must check. Rotation copies only the
@@ -165,7 +165,7 @@ public sealed class BehemothDeploymentManager : MonoBehaviour
     private bool SpawnFactory(Entry e, BehemothAllyKind kind)
     {
         // At most 10 zone-spawned units per owner in total, across all of that owner's zones.
-        if (!Living(e.Master) || entries.Count(x => ReferenceEquals(x.Owner, e.Owner) && x.FromZone && Occupied(x)) >= 10) return false;
+        if (!Living(e.Master) || entries.Count(x => ReferenceEquals(x.Owner, e.Owner) && x.FromZone && Occupied(x)) >= BehemothAllyBalance.ZoneTankLimit) return false;
         var zone = e.Master.GetBody();
         var owner = e.Owner ? e.Owner.GetBody() : null;
         // If the owner is dead, the zone body acts as summoner; stats still go to e.Owner.
@@ -366,7 +366,7 @@ public sealed class BehemothDeploymentStatus : R2API.Networking.Interfaces.INetM
     /// </summary>
     internal bool Valid() => Owner != 0 && Sequence != 0 && Charges <= 3 && Turrets <= 3 && Medium <= 1 &&
         ActiveZones <= ReservedZones && ReservedZones <= 2 &&
-        ZoneTanks <= 10 &&
+        ZoneTanks <= BehemothAllyBalance.ZoneTankLimit &&
         MapZones >= ActiveZones && MapZones <= ushort.MaxValue && BehemothRules.Finite(NextCharge) && NextCharge >= 0 &&
         BehemothRules.Finite(NextMedium) && NextMedium >= 0 && BehemothRules.Finite(SpawnInterval) && SpawnInterval >= 2.5f && SpawnInterval <= 300f;
     public void OnReceived()

@@ -436,14 +436,14 @@ namespace NormeRix.Behemoth.Runtime010
                 // Unscaled time keeps the sync running when time scale changes. BuildFx sets
                 // sendAt to 0 to force an immediate send.
                 sendAt=Time.unscaledTime+1;
-                var count=new BehemothFortressBudgetState { Scope=scope,
+                var budget=new BehemothFortressBudgetState { Scope=scope,
                     Sequence=++sequence,
                     Fortresses=(byte)forts.Count(f=>Alive(f.Hub) || f.Parts.Any(Alive)),
                     Hubs=(byte)hubs.Count(h=>Alive(h.Piece)) };
                 foreach(var connection in NetworkServer.connections)
                     if(connection!=null)
                     {
-                        try { count.Send(connection); }
+                        try { budget.Send(connection); }
                         catch(Exception error) { if(!snapshotWarning) { snapshotWarning=true;
                             BehemothPlugin.Log.LogWarning("Fortress count delivery: "+error.Message); } }
                     }

@@ -188,11 +188,11 @@ namespace NormeRix.Behemoth.Runtime010
                     // The part byte indexes names, so only 0, 1 and 2 are accepted.
                     int part = reader.ReadByte();
                     int vertexCount = reader.ReadInt32();
-                    int triangleCount = reader.ReadInt32();
+                    int indexCount = reader.ReadInt32();
                     if (part >= names.Length
                         || vertexCount < 4 || vertexCount > 126
-                        || triangleCount < 12 || triangleCount > 750
-                        || triangleCount % 3 != 0)
+                        || indexCount < 12 || indexCount > 750
+                        || indexCount % 3 != 0)
                     {
                         throw new InvalidDataException(
                             "Invalid binary collision piece dimensions.");
@@ -202,7 +202,7 @@ namespace NormeRix.Behemoth.Runtime010
                         {
                             part = names[part],
                             vertices = new Vector3[vertexCount],
-                            triangles = new int[triangleCount]
+                            triangles = new int[indexCount]
                         };
                     for (int vertex = 0; vertex < vertexCount; ++vertex)
                     {
@@ -211,7 +211,7 @@ namespace NormeRix.Behemoth.Runtime010
                             reader.ReadSingle(),
                             reader.ReadSingle());
                     }
-                    for (int index = 0; index < triangleCount; ++index)
+                    for (int index = 0; index < indexCount; ++index)
                     {
                         piece.triangles[index] = reader.ReadInt32();
                     }
@@ -442,28 +442,28 @@ namespace NormeRix.Behemoth.Runtime010
                     results.Add(platform);
                     platforms.Add(part, platform);
                 }
-                GameObject part2 = new GameObject(
+                GameObject walkable = new GameObject(
                     "Walkable " + filter.sharedMesh.name)
                 {
                     layer = LayerIndex.collideWithCharacterHullOnly
                         .intVal
                 };
-                part2.transform.SetParent(platform.transform, false);
-                part2.transform.position = filter.transform.TransformPoint(
+                walkable.transform.SetParent(platform.transform, false);
+                walkable.transform.position = filter.transform.TransformPoint(
                     filter.sharedMesh.bounds.center);
-                part2.transform.rotation = filter.transform.rotation;
-                part2.AddComponent<EntityLocator>().entity = carrier.gameObject;
-                MeshCollider collider = part2.AddComponent<MeshCollider>();
+                walkable.transform.rotation = filter.transform.rotation;
+                walkable.AddComponent<EntityLocator>().entity = carrier.gameObject;
+                MeshCollider collider = walkable.AddComponent<MeshCollider>();
                 collider.sharedMesh = Shape(filter.sharedMesh);
                 collider.convex = false;
                 // Stops the deck from colliding with the tank's own colliders. Null entries are
                 // skipped.
                 for (int ownIndex = 0; ownIndex < own.Length; ++ownIndex)
                 {
-                    Collider collider2 = own[ownIndex];
-                    if (collider2)
+                    Collider ownCollider = own[ownIndex];
+                    if (ownCollider)
                     {
-                        Physics.IgnoreCollision(collider, collider2, true);
+                        Physics.IgnoreCollision(collider, ownCollider, true);
                     }
                 }
             }

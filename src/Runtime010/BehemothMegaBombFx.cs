@@ -57,15 +57,15 @@ internal static class BehemothMegaBombFx
         instance.transform.SetParent(parent, true);
         instance.transform.localScale = Vector3.one * 2f;
         active.Add(instance);
-        NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect effect2 = instance.AddComponent<NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect>();
+        NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect bombEffect = instance.AddComponent<NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect>();
         // playOnStart is off so Play runs only after the fields are set. Volume starts at 0
         // because BehemothMegaBombPlayback sets it every frame.
-        effect2.playOnStart = false;
-        effect2.destroyWhenComplete = true;
-        effect2.effectsVolume = 0f;
-        effect2.Play();
+        bombEffect.playOnStart = false;
+        bombEffect.destroyWhenComplete = true;
+        bombEffect.effectsVolume = 0f;
+        bombEffect.Play();
         instance.AddComponent<BehemothTerrainWall>().Begin();
-        instance.AddComponent<BehemothMegaBombPlayback>().Begin(effect2);
+        instance.AddComponent<BehemothMegaBombPlayback>().Begin(bombEffect);
     }
 
     /// <summary>
@@ -115,8 +115,8 @@ internal static class BehemothMegaBombFx
         instance.transform.localScale = .5f * Vector3.one;
         active.Add(instance);
         foreach (AudioSource source in instance.GetComponentsInChildren<AudioSource>(true)) source.mute = true;
-        NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect effect2 = instance.AddComponent<NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect>();
-        effect2.playOnStart = false; effect2.destroyWhenComplete = true; effect2.effectsVolume = 0; effect2.Play();
+        NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect bombEffect = instance.AddComponent<NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect>();
+        bombEffect.playOnStart = false; bombEffect.destroyWhenComplete = true; bombEffect.effectsVolume = 0; bombEffect.Play();
         instance.AddComponent<BehemothTerrainWall>().Begin();
         instance.AddComponent<BehemothTitanBlastPalette>().Begin();
         return true;

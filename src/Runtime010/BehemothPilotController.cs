@@ -451,7 +451,7 @@ public sealed class BehemothPilotController : MonoBehaviour
     private void TeleportVehicle(Vector3 point)
     {
         // 250000 is 500 m squared, the same reach as the targeting raycast.
-        if (Mode != BehemothPilotMode.Driving || !BehemothPilotingManager.Alive(Vehicle) || !Finite(point) || (point - Vehicle.footPosition).sqrMagnitude > 250000f) return;
+        if (Mode != BehemothPilotMode.Driving || !BehemothPilotingManager.Alive(Vehicle) || !Finite(point) || (point - Vehicle.footPosition).sqrMagnitude > BehemothPilotingRules.TeleportRange * BehemothPilotingRules.TeleportRange) return;
         BehemothPilotSeat seat = Vehicle.GetComponent<BehemothPilotSeat>(); BehemothAllyUnit unit = Vehicle.GetComponent<BehemothAllyUnit>();
         if (!seat || !unit || seat.Driver != this || Time.time < seat.NextTeleport || !BehemothDeploymentPlacement.Find(Vehicle, unit.Kind, point, out Vector3 destination, false)) return;
         // teleportUntil mirrors the seat cooldown so the host's display matches what clients get.
@@ -509,7 +509,7 @@ public sealed class BehemothPilotController : MonoBehaviour
             // Game interactables in reach take priority over boarding.
             if (interactionDriver && interactionDriver.FindBestInteractableObject()) return;
             // Only seats within 4 units are offered.
-            BehemothPilotSeat closest = null; float best = 4f;
+            BehemothPilotSeat closest = null; float best = BehemothPilotingRules.BoardRange;
             foreach (CharacterBody candidate in CharacterBody.readOnlyInstancesList)
             {
                 BehemothPilotSeat seat = candidate ? candidate.GetComponent<BehemothPilotSeat>() : null;

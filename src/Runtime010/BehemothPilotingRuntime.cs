@@ -104,7 +104,7 @@ namespace NormeRix.Behemoth.Runtime010
             if (!NetworkServer.active || Switching || !Active || !Master || !nativePrefab) return false;
             // Unless forced, return needs a living vehicle within 35 units, checked squared: 35² =
             // 1225.
-            if (!force && (!BehemothPilotingManager.Alive(Home) || (Home.corePosition - source.corePosition).sqrMagnitude > 35f * 35f)) return false;
+            if (!force && (!BehemothPilotingManager.Alive(Home) || (Home.corePosition - source.corePosition).sqrMagnitude > BehemothPilotingRules.ReturnRange * BehemothPilotingRules.ReturnRange)) return false;
             Vector3 footPoint = Home ? Home.footPosition : source.footPosition;
             // The new body spawns at the vehicle's feet, so the vehicle's colliders are switched
             // off first. Their previous states are put back only if the swap fails; on success the
@@ -287,7 +287,7 @@ namespace NormeRix.Behemoth.Runtime010
         /// Always restores first, so modes never stack. Native only restores. OnFoot requires a
         /// BehemothCitizenBody and throws otherwise.
         /// </summary>
-        internal void Apply(BehemothPilotMode next, bool behemoth, CharacterBody vehicle)
+        internal void Apply(BehemothPilotMode next, bool citizen, CharacterBody vehicle)
         {
             Restore();
             if (next == BehemothPilotMode.Native) return;
@@ -344,7 +344,7 @@ namespace NormeRix.Behemoth.Runtime010
                         component is BehemothSkillRuntime || component.GetType().Name == "RigidbodyMotor" || component is BehemothBodyDriver || component is BehemothRuntimeSetup || component is BehemothPassengerCarrier || component is BehemothTeleportMap || component is BehemothCoreMonitor || component is BehemothHubFx || component is BehemothHubAudio || component is BehemothShieldVisual || component is BehemothShieldEmitter || component is BehemothShieldToggle || component is BehemothDeploymentInput || component is BehemothInteractionReach)) Remember(component);
                 // The motor and its inner kinematic motor are recorded like other behaviours.
                 // Restore re-enables them only after colliders are back.
-                motor = body.characterMotor; innerMotor = motor ? ((KinematicCharacterController.BaseCharacterController)motor).Motor : null; Remember(motor); Remember(innerMotor);
+                motor = body.characterMotor; innerMotor = motor ? motor.Motor : null; Remember(motor); Remember(innerMotor);
                 foreach (KeyValuePair<Behaviour, bool> item in behaviours) if (item.Key) item.Key.enabled = false;
                 model.SetActive(false);
                 SkillLocator skillLocator = body.GetComponent<SkillLocator>();

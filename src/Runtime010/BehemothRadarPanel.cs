@@ -185,7 +185,7 @@ namespace NormeRix.Behemoth.Runtime010
             if(index<markers.Count) return markers[index];
             RectTransform r=Rect("Radar contact",contacts); r.anchorMin=r.anchorMax=new Vector2(.5f,.5f); r.pivot=Vector2.one*.5f;
             Image image=r.gameObject.AddComponent<Image>(); image.raycastTarget=false; markers.Add(image);
-            Image muzzle=Rect("Original rotating turret icon",r).gameObject.AddComponent<Image>(); muzzle.sprite=turret; muzzle.raycastTarget=false; turretMarkers.Add(muzzle);
+            Image turretIcon=Rect("Original rotating turret icon",r).gameObject.AddComponent<Image>(); turretIcon.sprite=turret; turretIcon.raycastTarget=false; turretMarkers.Add(turretIcon);
             return image;
         }
         private void Update()
@@ -204,8 +204,8 @@ namespace NormeRix.Behemoth.Runtime010
                 Vector3 delta=body.corePosition-player.corePosition;
                 if(!BehemothRules.InRadar(delta.x,delta.z,BehemothFeatures.Data.radarRange)) continue;
                 bool isTank = body.GetComponent<BehemothBodyDriver>()!=null, ally=player.teamComponent && body.teamComponent.teamIndex==player.teamComponent.teamIndex;
-                Image icon=Marker(used), muzzle=turretMarkers[used]; used++;
-                icon.gameObject.SetActive(true); icon.sprite=isTank?tank:dot; muzzle.gameObject.SetActive(isTank);
+                Image icon=Marker(used), turretIcon=turretMarkers[used]; used++;
+                icon.gameObject.SetActive(true); icon.sprite=isTank?tank:dot; turretIcon.gameObject.SetActive(isTank);
                 float x,y; BehemothRules.RadarPoint(delta.x,delta.z,yaw,BehemothFeatures.Data.radarRange,radius,out x,out y);
                 icon.rectTransform.anchoredPosition=new Vector2(x,y);
                 // A tank is drawn at its length scaled to radar pixels, never below
@@ -222,7 +222,7 @@ namespace NormeRix.Behemoth.Runtime010
                     float weaponYaw=driver && driver.Rig && driver.Rig.turretYaw ? driver.Rig.turretYaw.eulerAngles.y : bodyYaw;
                     // The turret child already inherits the hull rotation, so only the turret's
                     // offset from the hull (-180..180°) is applied.
-                    muzzle.rectTransform.localRotation=Quaternion.Euler(0,0,Mathf.DeltaAngle(weaponYaw,bodyYaw)); muzzle.color=icon.color;
+                    turretIcon.rectTransform.localRotation=Quaternion.Euler(0,0,Mathf.DeltaAngle(weaponYaw,bodyYaw)); turretIcon.color=icon.color;
                 }
                 // As the last sibling, the player's own marker draws above the others.
                 if(body==player) icon.transform.SetAsLastSibling();

@@ -47,7 +47,7 @@ namespace NormeRix.Behemoth.Runtime010 {
                 var identity = run ? run.GetComponent<NetworkIdentity>() : null;
                 return new BehemothCastScope {
                     Seed = (ulong)(run ? run.seed : 0L),
-                    Run = (uint)(identity ? identity.netId.Value : 0),
+                    Run = identity ? identity.netId.Value : 0,
                     Stage = (uint)(run ? run.stageClearCount : 0),
                     Scene = SceneInfo.instance && SceneInfo.instance.sceneDef
                         ? SceneInfo.instance.sceneDef.cachedName : ""
