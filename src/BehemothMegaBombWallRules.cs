@@ -1,4 +1,3 @@
-// FILE: runtime/BehemothFortressWallRuntime.cs
 using System;
 using RoR2;
 using UnityEngine;

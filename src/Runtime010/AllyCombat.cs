@@ -65,8 +65,8 @@ public sealed class BehemothAllyUnit : MonoBehaviour {
 			if(!Hostile(body,candidate))continue;
 			// Artillery skips the order filter and may engage anything hostile in range.
 			if(orders&&Kind!=BehemothAllyKind.Artillery&&!orders.MayEngage(candidate))continue;
-			float d2=(candidate.corePosition-body.corePosition).magnitude;
-			if(d2>range)continue;
+			float distance=(candidate.corePosition-body.corePosition).magnitude;
+			if(distance>range)continue;
 			Vector3 p;bool clear;
 			bool visible=BehemothAllyTargeting.Point(body,candidate,Kind,rig,out p,out clear);
 			// Skirmishers discard unseen or blocked candidates outright, while other kinds only
@@ -74,15 +74,15 @@ public sealed class BehemothAllyUnit : MonoBehaviour {
 			if(Kind==BehemothAllyKind.Skirmisher&&!(visible&&clear))continue;
 			// This scores by the squared distance from the candidate to the nearest living player
 			// on this team. With no such player, it falls back to the squared distance to this
-			// unit, since d2 is a plain distance.
-			float nearby=interceptors.Length==0?d2*d2:interceptors.Min(q=>(candidate.corePosition-q.corePosition).sqrMagnitude);
-			if(orders)nearby=orders.Score(d2*d2,nearby);
+			// unit, since distance is a plain distance.
+			float nearby=interceptors.Length==0?distance*distance:interceptors.Min(q=>(candidate.corePosition-q.corePosition).sqrMagnitude);
+			if(orders)nearby=orders.Score(distance*distance,nearby);
 			// Adding 1E+08 (a distance of 10000, squared) ranks any seen, clear candidate ahead of
 			// blocked ones while still allowing a blocked one as a last choice.
 			if(!visible||!clear)nearby+=1E+08f;
 			// A retreat candidate drops to about -1E+06, so it beats every normal score, and among
 			// retreat candidates the nearest wins.
-			if(BehemothAllyCombatRules.Retreat(Kind,d2))nearby=-1E+06f+d2;
+			if(BehemothAllyCombatRules.Retreat(Kind,distance))nearby=-1E+06f+distance;
 			if(nearby<score){score=nearby;best=candidate;}
 		}
 		return best;
@@ -191,11 +191,11 @@ public sealed class BehemothAllyUnit : MonoBehaviour {
 		if(!Hostile(body,target))target=SelectTarget();
 		if(!Hostile(body,target))return false;
 		Vector3 point;bool clear;if(!BehemothAllyTargeting.Point(body,target,Kind,rig,out point,out clear))return false;
-		Vector3 launchProof=point-rig.Muzzle;
+		Vector3 toPoint=point-rig.Muzzle;
 		float range=BehemothAllyCombatRules.Range(Kind);
 		// This rejects targets beyond range, closer than 0.1 units, or, for artillery, nearer than
 		// 90 units.
-		if(launchProof.sqrMagnitude>range*range||launchProof.sqrMagnitude<.01f||Kind==BehemothAllyKind.Artillery&&launchProof.magnitude<90)return false;
+		if(toPoint.sqrMagnitude>range*range||toPoint.sqrMagnitude<.01f||Kind==BehemothAllyKind.Artillery&&toPoint.magnitude<90)return false;
 		velocity=Planned(point);
 		float elevation=rig.MechanicalElevation(velocity);
 		// The barrel can only fire between -15 and 85 degrees of elevation, and the turret must
@@ -203,7 +203,7 @@ public sealed class BehemothAllyUnit : MonoBehaviour {
 		if(elevation>85||elevation<-15||!rig.Aligned(velocity))return false;
 		if(Kind!=BehemothAllyKind.Artillery&&!clear)return false;
 		// The obstruction probe covers at most 4 units and never reaches past the target.
-		if(!BehemothAllyTargeting.Clear(body,target,rig.Muzzle,rig.Muzzle+velocity.normalized*Mathf.Min(4,launchProof.magnitude)))return false;
+		if(!BehemothAllyTargeting.Clear(body,target,rig.Muzzle,rig.Muzzle+velocity.normalized*Mathf.Min(4,toPoint.magnitude)))return false;
 		return true;
 	}
 	internal bool CanFire{get{
@@ -216,13 +216,13 @@ public sealed class BehemothAllyUnit : MonoBehaviour {
 	}}
 	internal void Fire(){
 		if(Kind==BehemothAllyKind.SuicideTank){Detonate();return;}
-		if(!ManualTrigger||!burst.Ready(Time.time)||!Plan(out Vector3 proofed))return;
+		if(!ManualTrigger||!burst.Ready(Time.time)||!Plan(out Vector3 planned))return;
 		BehemothPilotSeat driver=GetComponent<BehemothPilotSeat>();
 		// A Megaron not being driven opens a burst with 3 at most once every 3.4 seconds.
 		bool volley=Kind==BehemothAllyKind.Megaron&&(!driver||!driver.Driven)&&Time.time>=nextMegaronVolley;
 		if(!burst.Begin(Kind,Time.time,volley?3:0))return;
 		if(volley)nextMegaronVolley=Time.time+3.4f;
-		FireRound(proofed);burst.Fired(Kind,Time.time,body.attackSpeed);
+		FireRound(planned);burst.Fired(Kind,Time.time,body.attackSpeed);
 	}
 	private void FireRound(Vector3 velocity){
 		bool critical=body.RollCrit();Vector3 origin=rig.Muzzle,direction=rig.Barrel;
@@ -258,7 +258,7 @@ public sealed class BehemothAllyProjectile : MonoBehaviour {
 		body=source;target=victim;kind=type;point=from;velocity=speed;gravity=g;damage=amount;crit=critical;
 		if(kind==BehemothAllyKind.Artillery)loft=new BehemothLoftFlight(BehemothAllyRig.Point(from),BehemothAllyRig.Point(speed),BehemothAllyRig.Point(victim?victim.corePosition:from+speed.normalized*200));
 		NetworkIdentity identity=victim?victim.GetComponent<NetworkIdentity>():null;
-		id=BehemothFxMessage.Broadcast(BehemothFxKind.AllyShot,source,from,speed,g,kind==BehemothAllyKind.Artillery?25:8,0,identity?(uint)identity.netId.Value:0,(byte)type);
+		id=BehemothFxMessage.Broadcast(BehemothFxKind.AllyShot,source,from,speed,g,kind==BehemothAllyKind.Artillery?25:8,0,identity?identity.netId.Value:0,(byte)type);
 	}
 	private void FixedUpdate(){
 		if(!NetworkServer.active||!Run.instance){Destroy(gameObject);return;}

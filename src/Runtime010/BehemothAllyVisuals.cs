@@ -172,7 +172,7 @@ namespace NormeRix.Behemoth.Runtime010 {
                             desired += new Vector3(away.z, 0f, -away.x).normalized * (24f * side);
                         }
                     }
-                    SetGoal(firingPosition ? body.footPosition : Ground(desired, out Vector3 hard) ? hard : desired);
+                    SetGoal(firingPosition ? body.footPosition : Ground(desired, out Vector3 groundPoint) ? groundPoint : desired);
                     return;
                 }
             }
@@ -184,7 +184,7 @@ namespace NormeRix.Behemoth.Runtime010 {
                 // so allies do not stack.
                 float angle = formation * 2.39996323f, radius = Mathf.Max(18f, anchor.radius + body.radius + 10f);
                 Vector3 point = anchor.footPosition + new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
-                SetGoal(Ground(point, out Vector3 hardBody) ? hardBody : anchor.footPosition);
+                SetGoal(Ground(point, out Vector3 groundPoint) ? groundPoint : anchor.footPosition);
                 return;
             }
             if (chasing) { chasing = false; SetGoal(routePoint); }

@@ -150,8 +150,8 @@ public sealed class BehemothBodyDriver : MonoBehaviour {
     float turretYaw=Rig.turretYaw?Rig.turretYaw.localEulerAngles.y:0;
     // Hull plus turret yaw in degrees per second. Turning 1° and 0.3° in 0.02 s gives 65°/s, which
     // is full volume.
-    float combinedError=(Mathf.Abs(Mathf.DeltaAngle(lastHullYaw,hull.eulerAngles.y))+Mathf.Abs(Mathf.DeltaAngle(lastTurretYaw,turretYaw)))/Mathf.Max(.001f,Time.deltaTime);
-    if(yawSound)yawSound.SetAudibility(Mathf.Clamp01(combinedError/65)); lastHullYaw=hull.eulerAngles.y; lastTurretYaw=turretYaw;
+    float yawRate=(Mathf.Abs(Mathf.DeltaAngle(lastHullYaw,hull.eulerAngles.y))+Mathf.Abs(Mathf.DeltaAngle(lastTurretYaw,turretYaw)))/Mathf.Max(.001f,Time.deltaTime);
+    if(yawSound)yawSound.SetAudibility(Mathf.Clamp01(yawRate/65)); lastHullYaw=hull.eulerAngles.y; lastTurretYaw=turretYaw;
   }
   /// <summary>
   /// Includes inactive renderers. It runs every frame, so renderers enabled or added later are

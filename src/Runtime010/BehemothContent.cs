@@ -187,17 +187,17 @@ namespace NormeRix.Behemoth.Runtime010
             }
             BehemothWeaponBinding.Configure(body);
 
-            var locator2 = body.GetComponent<SkillLocator>();
-            locator2.passiveSkill.enabled = true; locator2.passiveSkill.icon = BehemothAssets.Icon;
-            locator2.passiveSkill.skillNameToken = "BEHEMOTH_PASSIVE_NAME"; locator2.passiveSkill.skillDescriptionToken = "BEHEMOTH_PASSIVE_DESC";
-            locator2.primary = Slot(body, "Primary", Def("Hub Lightning", typeof(BehemothHubLightningState), BehemothSupportSettings.LightningCooldown.Value, "The hub brightens, then automatically tracks air and ground enemies in every direction with 15 red lightning bolts. Default range 200 m; 100% damage per bolt.", true));
-            locator2.secondary = Slot(body, "Secondary", Def("Support Pulse", typeof(BehemothSupportPulseState), BehemothSupportSettings.SupportCooldown.Value, "Requires an active dome. All allies in the shield gain 25% maximum health, 25% damage reduction and 25% attack speed for 2 minutes. Refreshes; does not stack with itself.", false));
-            locator2.utility = Slot(body, "Utility", Def("Teleport", typeof(BehemothLiveTeleportState), BehemothConfig.TeleportCooldown.Value, "Press Shift to aim a ground circle, then Shift again to teleport. Range 500 m. T opens the zoomable destination map. Overhang is allowed.", false));
-            locator2.special = Slot(body, "Special", Def("Massive Shield Generation", typeof(BehemothShieldGenerationState), BehemothSupportSettings.UltimateCooldown.Value, "Expand the shield and maintain red lightning tethers to allies. Their non-Void incoming hits are halved, then transferred to the nearest generator; 5% of that reduced hit reflects to hostile attackers. Support buffs and Void bypass remain configurable. Configurable test defaults: 200 m for 30 seconds.", false));
+            var skillLocator = body.GetComponent<SkillLocator>();
+            skillLocator.passiveSkill.enabled = true; skillLocator.passiveSkill.icon = BehemothAssets.Icon;
+            skillLocator.passiveSkill.skillNameToken = "BEHEMOTH_PASSIVE_NAME"; skillLocator.passiveSkill.skillDescriptionToken = "BEHEMOTH_PASSIVE_DESC";
+            skillLocator.primary = Slot(body, "Primary", Def("Hub Lightning", typeof(BehemothHubLightningState), BehemothSupportSettings.LightningCooldown.Value, "The hub brightens, then automatically tracks air and ground enemies in every direction with 15 red lightning bolts. Default range 200 m; 100% damage per bolt.", true));
+            skillLocator.secondary = Slot(body, "Secondary", Def("Support Pulse", typeof(BehemothSupportPulseState), BehemothSupportSettings.SupportCooldown.Value, "Requires an active dome. All allies in the shield gain 25% maximum health, 25% damage reduction and 25% attack speed for 2 minutes. Refreshes; does not stack with itself.", false));
+            skillLocator.utility = Slot(body, "Utility", Def("Teleport", typeof(BehemothLiveTeleportState), BehemothConfig.TeleportCooldown.Value, "Press Shift to aim a ground circle, then Shift again to teleport. Range 500 m. T opens the zoomable destination map. Overhang is allowed.", false));
+            skillLocator.special = Slot(body, "Special", Def("Massive Shield Generation", typeof(BehemothShieldGenerationState), BehemothSupportSettings.UltimateCooldown.Value, "Expand the shield and maintain red lightning tethers to allies. Their non-Void incoming hits are halved, then transferred to the nearest generator; 5% of that reduced hit reflects to hostile attackers. Support buffs and Void bypass remain configurable. Configurable test defaults: 200 m for 30 seconds.", false));
             // The order is primary, secondary, utility, special, each taken from variant 0 of its
             // single-variant family.
-            RuntimeSkills = new[] {locator2.primary.skillFamily.variants[0].skillDef, locator2.secondary.skillFamily.variants[0].skillDef,
-                locator2.utility.skillFamily.variants[0].skillDef, locator2.special.skillFamily.variants[0].skillDef};
+            RuntimeSkills = new[] {skillLocator.primary.skillFamily.variants[0].skillDef, skillLocator.secondary.skillFamily.variants[0].skillDef,
+                skillLocator.utility.skillFamily.variants[0].skillDef, skillLocator.special.skillFamily.variants[0].skillDef};
 
             var display = PrefabAPI.InstantiateClone(BehemothAssets.Model, "BehemothDisplay", false);
             // The lobby display is the same model shrunk to 4.5% scale.
@@ -306,12 +306,12 @@ namespace NormeRix.Behemoth.Runtime010
             const BindingFlags F = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             // Each replacement list that exists as an array is given an empty array of its element
             // type, so none is left null.
-            foreach (var name2 in new[] { "gameObjectActivations", "meshReplacements", "projectileGhostReplacements", "minionSkinReplacements" })
+            foreach (var memberName in new[] { "gameObjectActivations", "meshReplacements", "projectileGhostReplacements", "minionSkinReplacements" })
             {
-                var field = skinParams.GetType().GetField(name2, F);
-                var prop = skinParams.GetType().GetProperty(name2, F);
+                var field = skinParams.GetType().GetField(memberName, F);
+                var prop = skinParams.GetType().GetProperty(memberName, F);
                 var type = field?.FieldType ?? prop?.PropertyType;
-                if (type != null && type.IsArray) BehemothApi.Set(skinParams, name2, Array.CreateInstance(type.GetElementType(), 0));
+                if (type != null && type.IsArray) BehemothApi.Set(skinParams, memberName, Array.CreateInstance(type.GetElementType(), 0));
             }
             var controller = model.GetComponent<ModelSkinController>();
             if (!controller) controller = model.AddComponent<ModelSkinController>();

@@ -29,8 +29,8 @@ internal static class BehemothDeploymentPlacement {
     RaycastHit[] groundHits = Physics.RaycastAll(requested + Vector3.up * 16f, Vector3.down, 80f, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
     // RaycastAll order is not guaranteed, so hits are sorted to try the nearest surface first.
     Array.Sort(groundHits, (a, b) => a.distance.CompareTo(b.distance));
-    float vertical; float horizontalCost;
-    BehemothAllyGeometry.Motor(model.width, model.height, model.length, out horizontalCost, out vertical);
+    float motorHeight; float motorRadius;
+    BehemothAllyGeometry.Motor(model.width, model.height, model.length, out motorRadius, out motorHeight);
     foreach (RaycastHit ground in groundHits) {
       if (ground.normal.y < 0.6f || Mathf.Abs(ground.point.y - requested.y) > 24f) { reason = "Choose a less steep solid surface."; continue; }
       if (ground.collider && ground.collider.GetComponentInParent<RoR2.CharacterBody>()) { reason = "Aim at terrain rather than a tank or character."; continue; }
@@ -68,8 +68,8 @@ internal static class BehemothDeploymentPlacement {
       }
       if (blocked) { reason = "A wall crosses the placement footprint; move the circle clear."; continue; }
       // Position rises straight up from the ground point, not along the normal, by half of
-      // vertical plus 0.025 m.
-      position = ground.point + Vector3.up * (vertical * 0.5f + 0.025f);
+      // motorHeight plus 0.025 m.
+      position = ground.point + Vector3.up * (motorHeight * 0.5f + 0.025f);
       reason = "Ready";
       return true;
     }

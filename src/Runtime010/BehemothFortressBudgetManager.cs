@@ -141,7 +141,7 @@ namespace NormeRix.Behemoth.Runtime010
             }
             if (powered != Powered) { Powered = powered; PresentPower(); }
         }
-        void Hold() { if (!Configured) return; transform.SetPositionAndRotation(Position, Rotation); Rigidbody body = GetComponent<Rigidbody>(); if (body) { body.isKinematic = true; body.position = Position; body.rotation = Rotation; } }
+        void Hold() { if (!Configured) return; transform.SetPositionAndRotation(Position, Rotation); Rigidbody rigidbody = GetComponent<Rigidbody>(); if (rigidbody) { rigidbody.isKinematic = true; rigidbody.position = Position; rigidbody.rotation = Rotation; } }
         float activationAt = -1f;
         void LateUpdate()
         {

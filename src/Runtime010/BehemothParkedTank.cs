@@ -97,12 +97,12 @@ namespace NormeRix.Behemoth.Runtime010
 
             CharacterMotor motor = body.characterMotor;
             // The motor, transform and rigidbody are all set, so all three agree on the held pose.
-            if ((bool)motor && (bool)motor.Motor)
+            if (motor && motor.Motor)
                 motor.Motor.SetPositionAndRotation(position, rotation, true);
             transform.position = position;
             transform.rotation = rotation;
             Rigidbody rigidbody = GetComponent<Rigidbody>();
-            if ((bool)rigidbody)
+            if (rigidbody)
             {
                 rigidbody.position = position;
                 rigidbody.rotation = rotation;

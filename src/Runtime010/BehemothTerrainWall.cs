@@ -71,8 +71,8 @@ namespace NormeRix.Behemoth.Runtime010
                 });
                 filter.sharedMesh = mesh;
             }
-            Transform forward = transform.Find("Particles/Wave_Spray");
-            spray = forward ? forward.GetComponent<ParticleSystem>() : null;
+            Transform sprayTransform = transform.Find("Particles/Wave_Spray");
+            spray = sprayTransform ? sprayTransform.GetComponent<ParticleSystem>() : null;
             if (spray)
                 particles = new ParticleSystem.Particle[spray.main.maxParticles];
         }
@@ -302,7 +302,7 @@ namespace NormeRix.Behemoth.Runtime010
         {
             if (!BehemothAllyTargeting.Hostile(body, other)) return false;
             // Hostile, within 15 m of the body's core and with a clear line.
-            return (other.corePosition - body.corePosition).sqrMagnitude <= 15f * 15f &&
+            return (other.corePosition - body.corePosition).sqrMagnitude <= BehemothTitanRules.Range * BehemothTitanRules.Range &&
                 BehemothAllyTargeting.Clear(body, other, body.corePosition, other.corePosition);
         }
 
@@ -516,7 +516,7 @@ namespace NormeRix.Behemoth.Runtime010
 
         void Strike()
         {
-            Vector3 local = new Vector3(2.14f, .08f, 4.33f);
+            Vector3 local = new Vector3(BehemothTitanRules.StompSide, .08f, BehemothTitanRules.StompForward);
             Vector3 center = body.footPosition + transform.TransformDirection(local);
             BehemothFxMessage.Broadcast(BehemothFxKind.TitanStomp, body,
                 center, Vector3.zero, .55f, 15f, 0, 0, 0);
@@ -540,7 +540,7 @@ namespace NormeRix.Behemoth.Runtime010
                     BehemothFxMessage.Broadcast(BehemothFxKind.TitanLightning,
                         body, center, candidate.corePosition,
                         .55f, 1.1f, 0,
-                        (uint)(candidateIdentity ? candidateIdentity.netId.Value : 0), 0);
+                        candidateIdentity ? candidateIdentity.netId.Value : 0, 0);
                 }
                 DamageInfo damage = new DamageInfo
                 {
@@ -696,12 +696,12 @@ namespace NormeRix.Behemoth.Runtime010
             age += Time.fixedDeltaTime;
             // Age advances only on server ticks, so the blast fires 9 s of simulated time after
             // death.
-            if (age < 9f) return;
+            if (age < BehemothTitanRules.DeathSeconds) return;
             finished = true;
             BehemothFxMessage.Broadcast(BehemothFxKind.TitanExplosion, source,
                 transform.position, Vector3.zero,
-                27.757235f,
-                45f, 0, 0, 0);
+                BehemothTitanRules.WallSeconds,
+                BehemothTitanRules.WallRadius, 0, 0, 0);
             BehemothMegaBombWallDamage.Start(source, transform.position,
                 damage * .5f, .5f, team, false, null);
 
@@ -723,7 +723,7 @@ namespace NormeRix.Behemoth.Runtime010
                 // line-of-sight check starts 1 m above the floor point and is skipped once the
                 // source body is gone.
                 if ((candidate.corePosition - transform.position).sqrMagnitude >
-                        2025f ||
+                        BehemothTitanRules.WallRadius * BehemothTitanRules.WallRadius ||
                     (source && !BehemothAllyTargeting.Clear(source, candidate,
                         transform.position + Vector3.up, candidate.corePosition)))
                     continue;
