@@ -9,12 +9,12 @@ const float DURATION=27.757235f;
 /// Every curve ends at DURATION with value zero, except UpperCentre; keep their last keys equal to
 /// it.
 /// </summary>
-static readonly float[] Heights={0,3,.4f,10,.8f,24,1.5f,47,2.4f,50,3.2f,34,4,30,5,25,8,22,12,22,16,20,20,23,24,16,26,6,27.757235f,0};
-static readonly float[] LowerRadii={0,2,.25f,4,.8f,6.5f,1.5f,8.5f,2.7f,8.8f,3.5f,9.5f,5,11,7.5f,12.5f,11,14,16,13,18,11,22,5,25,2,27.757235f,0};
-static readonly float[] LowerHeights={0,3,.5f,9,.8f,21,1.5f,46,2.4f,48,3.2f,32,4.2f,23,5.5f,18,7.5f,15,11,13,16,12,19,19,24,13,27.757235f,0};
-static readonly float[] UpperCentre={0,24,3.5f,24,4.2f,30,5,38,7,52,9,67,12,77,14,82,16,87,18,94,21,109,24,123,27.757235f,130};
-static readonly float[] UpperHeights={0,0,3.5f,0,4.2f,12,5,30,7,64,9,92,12,110,14,105,16,94,17.5f,76,19,48,21,32,24,14,27.757235f,0};
-static readonly float[] UpperRadii={0,0,3.5f,.1f,4.2f,2,5,6,6.5f,12,8.5f,19,11,22,14,22,16,20,18,17,21,14,24,11,27.757235f,0};
+static readonly float[] Heights={0,3,.4f,10,.8f,24,1.5f,47,2.4f,50,3.2f,34,4,30,5,25,8,22,12,22,16,20,20,23,24,16,26,6,DURATION,0};
+static readonly float[] LowerRadii={0,2,.25f,4,.8f,6.5f,1.5f,8.5f,2.7f,8.8f,3.5f,9.5f,5,11,7.5f,12.5f,11,14,16,13,18,11,22,5,25,2,DURATION,0};
+static readonly float[] LowerHeights={0,3,.5f,9,.8f,21,1.5f,46,2.4f,48,3.2f,32,4.2f,23,5.5f,18,7.5f,15,11,13,16,12,19,19,24,13,DURATION,0};
+static readonly float[] UpperCentre={0,24,3.5f,24,4.2f,30,5,38,7,52,9,67,12,77,14,82,16,87,18,94,21,109,24,123,DURATION,130};
+static readonly float[] UpperHeights={0,0,3.5f,0,4.2f,12,5,30,7,64,9,92,12,110,14,105,16,94,17.5f,76,19,48,21,32,24,14,DURATION,0};
+static readonly float[] UpperRadii={0,0,3.5f,.1f,4.2f,2,5,6,6.5f,12,8.5f,19,11,22,14,22,16,20,18,17,21,14,24,11,DURATION,0};
 /// <summary>
 /// Indexed by particle kind; keep the length equal to ParticleKinds.
 /// </summary>
@@ -88,8 +88,8 @@ public static Ring BodyPulse(int index,float time){
   Alpha=.085f*reveal*active*f.Fade};
 }
 public static Vector3 BodyPoint(Frame f,float h,float a,bool upper){
- float rr,hh,base_,body;
- if(upper){rr=f.UpperRadius;hh=f.UpperHeight;base_=f.UpperBaseY;
+ float rr,hh,baseY,body;
+ if(upper){rr=f.UpperRadius;hh=f.UpperHeight;baseY=f.UpperBaseY;
   float release=Smooth(9.5f,14.5f,f.Time);
   // h^.55·(1-h)^1.3 peaks near h=.3 at about .32, so 3.08 scales that peak to roughly 1.
   float open=3.08f*(float)(Math.Pow(Math.Max(0,h),.55)*Math.Pow(Math.Max(0,1-h),1.30));
@@ -99,7 +99,7 @@ public static Vector3 BodyPoint(Frame f,float h,float a,bool upper){
   // in below h≈.34 to flatten the root.
   float releasedCap=Mix(3.08f*(float)(Math.Pow(.28,.55)*Math.Pow(.72,1.30)),(float)Math.Pow(Math.Sin(.28*Math.PI),.48),release)*Saturate(h/.28f);
   body=Mix(body,releasedCap,.30f*(1-Smooth(.18f,.34f,h)));}
- else{rr=f.LowerRadius;hh=f.LowerHeight;base_=0;
+ else{rr=f.LowerRadius;hh=f.LowerHeight;baseY=0;
   // The nozzle's release squeeze, with a slightly rounded closed neck, should
   // be visible at close range.
   float nozzle=Smooth(3.5f,6,f.Time);
@@ -113,7 +113,7 @@ public static Vector3 BodyPoint(Frame f,float h,float a,bool upper){
  float branch=.035f*(float)Math.Sin(a*9+h*27-f.Time*5)+.018f*(float)Math.Sin(a*17-h*49+f.Time*7);
  float outer=rr*body*(1+branch);
  // h is a fraction of body height, a an angle in radians.
- return new Vector3((float)Math.Cos(a)*outer,base_+h*hh,(float)Math.Sin(a)*outer);}
+ return new Vector3((float)Math.Cos(a)*outer,baseY+h*hh,(float)Math.Sin(a)*outer);}
 public struct Particle{public Vector3 Position;public float Width,Height,Rotation;public Color Color;}
 // Each strip has its own random period as well as phase, so it may remain
 // dormant for several seconds. Its curl direction is persistent for the whole

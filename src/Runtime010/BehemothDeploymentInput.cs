@@ -62,7 +62,7 @@ public sealed class BehemothDeploymentInput : MonoBehaviour {
     UnityEngine.Ray ray = body.inputBank.GetAimRay(); valid = false; float range = BehemothAllyBalance.PlacementRange(kind);
     RaycastHit hit;
     if (Physics.Raycast(ray, out hit, range, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) { point = hit.point;
-      Vector3 _spawn; valid = BehemothDeploymentPlacement.Evaluate(body, kind, point, out _spawn, out placementNote, true); }
+      valid = BehemothDeploymentPlacement.Evaluate(body, kind, point, out _, out placementNote, true); }
   }
   void Press(BehemothAllyKind next) {
     if (!BehemothAllyContent.Ready) { notice = "Vehicle assets unavailable. Check LogOutput.log."; return; }

@@ -24,10 +24,10 @@ namespace NormeRix.Behemoth.Runtime010
                 CharacterBody component = go.GetComponent<CharacterBody>();
                 if (component) return component;
             }
-            Component component2 = value as Component;
-            if (component2)
+            Component valueComponent = value as Component;
+            if (valueComponent)
             {
-                CharacterBody component = component2.GetComponent<CharacterBody>();
+                CharacterBody component = valueComponent.GetComponent<CharacterBody>();
                 if (component) return component;
             }
             if (hud.targetMaster)

@@ -154,7 +154,7 @@ namespace NormeRix.Behemoth.Runtime010 {
         public bool ShouldShowOnScanner() => true;
         public bool ShouldProximityHighlight() => false;
         private int FreeSeats() { var free = 0; foreach (var rider in occupants) if (!rider) free++; return free; }
-        private static uint NetId(CharacterBody body) { var identity = body ? body.GetComponent<NetworkIdentity>() : null; return (uint)(identity ? identity.netId.Value : 0); }
+        private static uint NetId(CharacterBody body) { var identity = body ? body.GetComponent<NetworkIdentity>() : null; return identity ? identity.netId.Value : 0; }
         private static GameObject Find(uint id) => NetworkServer.active
             ? NetworkServer.FindLocalObject(new NetworkInstanceId(id))
             : ClientScene.FindLocalObject(new NetworkInstanceId(id));
@@ -200,8 +200,8 @@ namespace NormeRix.Behemoth.Runtime010 {
             for (var direction = 0; direction < 4; direction++) {
                 // Directions 0 and 1 probe left and right of the hull, 2 and 3 behind and ahead,
                 // each 3 units past half the configured width or length.
-                var sideways = direction < 2 ? Vector3.right * ((BehemothConfig.Width * 0.5f + 3f) * (direction == 0 ? -1 : 1)) : Vector3.forward * ((BehemothConfig.Length * 0.5f + 3f) * (direction == 2 ? -1 : 1));
-                var origin = Body.transform.position + visual.rotation * sideways;
+                var offset = direction < 2 ? Vector3.right * ((BehemothConfig.Width * 0.5f + 3f) * (direction == 0 ? -1 : 1)) : Vector3.forward * ((BehemothConfig.Length * 0.5f + 3f) * (direction == 2 ? -1 : 1));
+                var origin = Body.transform.position + visual.rotation * offset;
                 if (Physics.Raycast(origin + Vector3.up * 15f, Vector3.down, out var hit, 60f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) &&
                     !IsOwnDeck(hit.collider, Body) && !Physics.CheckCapsule(hit.point + Vector3.up * 0.7f, hit.point + Vector3.up * 2f, 0.55f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) {
                     // The foot-to-pivot offset is added so the feet, not the pivot, land on the

@@ -12,7 +12,7 @@ public sealed class BehemothPilotingManager:MonoBehaviour{
   // Host only, and once per scope until Clear. A charged teleporter or a completed stage sets
   // Locked and returns every pilot. The list is copied first so bodies changing during the loop
   // don't break iteration.
-  if(NetworkServer.active&&!Locked&&(complete||Stage.instance&&Stage.instance.completed)){Locked=true;CharacterBody[] riders=CharacterBody.readOnlyInstancesList.ToArray();foreach(CharacterBody b in riders){BehemothPilotController c=b?b.GetComponent<BehemothPilotController>():null;if(c)c.ReturnForStage();}}
+  if(NetworkServer.active&&!Locked&&(complete||Stage.instance&&Stage.instance.completed)){Locked=true;CharacterBody[] bodies=CharacterBody.readOnlyInstancesList.ToArray();foreach(CharacterBody b in bodies){BehemothPilotController c=b?b.GetComponent<BehemothPilotController>():null;if(c)c.ReturnForStage();}}
   // This pass runs at most every 0.25 s of unscaled time, so it keeps running while time is slowed
   // or paused.
   if(Time.unscaledTime<at)return;at=Time.unscaledTime+.25f;CharacterBody[] all=CharacterBody.readOnlyInstancesList.ToArray();foreach(CharacterBody b in all){if(!b)continue;

@@ -44,7 +44,7 @@ public sealed class BehemothCitizen : MonoBehaviour
         try
         {
             result.AddComponent<BehemothCitizen>().Build();
-            if ((bool)parent) result.SetActive(true);
+            if (parent) result.SetActive(true);
             return result;
         }
         catch
@@ -91,9 +91,8 @@ public sealed class BehemothCitizen : MonoBehaviour
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             for (int j = 0; j < 2; j++)
             {
-                Texture2D texture2D = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-                texture2D.wrapMode = TextureWrapMode.Repeat;
-                Texture2D texture = texture2D;
+                Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, true);
+                texture.wrapMode = TextureWrapMode.Repeat;
                 ImageConversion.LoadImage(texture, File.ReadAllBytes(
                     Path.Combine(BehemothAssets.Root, "Citizen", j == 0 ? surface.texture : surface.emission)));
                 Color32[] pixels = texture.GetPixels32();

@@ -42,7 +42,7 @@ namespace NormeRix.Behemoth.Runtime010 {
           Data.vertices.Length != 1381 || Data.surfaces == null ||
           Data.surfaces.Length != 5 || Data.clips == null ||
           Data.clips.Length != 6 ||
-          Mathf.Abs(Data.height - 18f) > .01f) {
+          Mathf.Abs(Data.height - BehemothTitanRules.Height) > .01f) {
         throw new InvalidDataException(
             "Incomplete red titan asset set.");
       }
@@ -147,11 +147,11 @@ namespace NormeRix.Behemoth.Runtime010 {
             }
           }
         }
-        var renderer = BehemothAssets.Child(
+        var child = BehemothAssets.Child(
             template.transform, "TitanSurface_" + index, Vector3.zero);
-        renderer.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+        child.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
         var meshRenderer =
-            renderer.gameObject.AddComponent<MeshRenderer>();
+            child.gameObject.AddComponent<MeshRenderer>();
         meshRenderer.sharedMaterial = material;
         meshRenderer.shadowCastingMode = surface.additive
             ? UnityEngine.Rendering.ShadowCastingMode.Off
@@ -239,11 +239,11 @@ namespace NormeRix.Behemoth.Runtime010 {
       // blast centre and 0 at a horizontal radius of 12, since 144 is 12 squared. For example, x =
       // 6 and z = 0 give 1 - 36/144 = .75.
       var color = (Color)(Color32)particle.Color;
-      float distance = Mathf.Clamp01(
+      float heat = Mathf.Clamp01(
           1f - (particle.Position.x * particle.Position.x +
                 particle.Position.z * particle.Position.z) / 144f);
       BehemothTitanBlastRules.Flame(color.r, color.g, color.b,
-          distance, out float r, out float g, out float b);
+          heat, out float r, out float g, out float b);
       return new Color(r, g, b, color.a);
     }
 
@@ -289,12 +289,12 @@ namespace NormeRix.Behemoth.Runtime010 {
         for (int i = 0; i < count; i++) {
           var particle = buffers[s][i];
           var color = (Color)particle.startColor;
-          float distance = Mathf.Clamp01(
+          float heat = Mathf.Clamp01(
               1f - (particle.position.x * particle.position.x +
                     particle.position.z * particle.position.z) / 144f);
           BehemothTitanBlastRules.Flame(
               color.r, color.g, color.b,
-              distance, out float r, out float g, out float b);
+              heat, out float r, out float g, out float b);
           particle.startColor = new Color(r, g, b, color.a);
           buffers[s][i] = particle;
         }
@@ -360,7 +360,7 @@ namespace NormeRix.Behemoth.Runtime010 {
     /// </summary>
     internal static void Ensure(BehemothTitanVisual target, float elapsed) {
       if (!target || !BehemothTitanRules.Finite(elapsed) ||
-          elapsed < 0f || elapsed >= 9f) {
+          elapsed < 0f || elapsed >= BehemothTitanRules.DeathSeconds) {
         return;
       }
       var current = target.GetComponent<BehemothTitanDyingFx>();
@@ -416,7 +416,7 @@ namespace NormeRix.Behemoth.Runtime010 {
     private void LateUpdate() {
       age += Time.deltaTime;
       if (!visual || !root || !scope.Matches(BehemothCastScope.Current) ||
-          age >= 9f) {
+          age >= BehemothTitanRules.DeathSeconds) {
         Destroy(this);
         return;
       }
@@ -424,10 +424,11 @@ namespace NormeRix.Behemoth.Runtime010 {
       var emission = smoke.emission;
       // Smoke grows from 5 to 14 particles a second over the 9 seconds. At 4.5 seconds it is 9.5.
       // Arc power rises the same way from .4 to 1.
-      emission.rateOverTime = Mathf.Lerp(5f, 14f, age / 9f);
+      emission.rateOverTime = Mathf.Lerp(
+          5f, 14f, age / BehemothTitanRules.DeathSeconds);
       foreach (var bolt in arcs) {
         if (bolt) {
-          bolt.SetPower(.4f + .6f * age / 9f);
+          bolt.SetPower(.4f + .6f * age / BehemothTitanRules.DeathSeconds);
         }
       }
     }
@@ -441,7 +442,7 @@ namespace NormeRix.Behemoth.Runtime010 {
 
     private void OnDestroy() {
       // The voice is released here only when the effect ends before the 9-second window runs out.
-      if (age < 9f && voice) {
+      if (age < BehemothTitanRules.DeathSeconds && voice) {
         voice.Release();
       }
       if (root) {
