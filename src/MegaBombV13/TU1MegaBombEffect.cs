@@ -193,7 +193,7 @@ namespace NormeRix.Behemoth.MegaBombV13
             }
             // End of the clip. Stop clears everything before the optional Destroy, whose OnDestroy
             // frees the generated meshes.
-            if(_time>=27.757235f)
+            if(_time>=TU1MegaBombPlan.Duration)
             {
                 Stop();
                 if(destroyWhenComplete) Destroy(gameObject);

@@ -26,7 +26,7 @@ static class BehemothAllyAssets {
  internal static void Build(){
   // Build runs only once while models exist. Every surface material starts from the first default
   // material on the Commando model.
-  if(Models.Count!=0)return; var caseBody=LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody"); var loc=caseBody?caseBody.GetComponent<ModelLocator>():null; var chassis=loc?loc.modelTransform.GetComponent<CharacterModel>():null; Material material=null; if(chassis)foreach(var info in chassis.baseRendererInfos){if(info.defaultMaterial){material=info.defaultMaterial;break;}} if(!material)throw new InvalidOperationException("Native ally surface material unavailable.");
+  if(Models.Count!=0)return; var commandoBody=LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody"); var loc=commandoBody?commandoBody.GetComponent<ModelLocator>():null; var commandoModel=loc?loc.modelTransform.GetComponent<CharacterModel>():null; Material material=null; if(commandoModel)foreach(var info in commandoModel.baseRendererInfos){if(info.defaultMaterial){material=info.defaultMaterial;break;}} if(!material)throw new InvalidOperationException("Native ally surface material unavailable.");
   foreach(BehemothAllyKind kind in Enum.GetValues(typeof(BehemothAllyKind))){
    // Titan is registered by its own assets and has no data file.
    if(kind==BehemothAllyKind.Titan){BehemothTitanAssets.Register(material);continue;}

@@ -46,7 +46,7 @@ internal static class BehemothAllyContent
             var master = PrefabAPI.InstantiateClone(donor, "BehemothAlly" + kind + "Master");
             var body = PrefabAPI.InstantiateClone(donor.GetComponent<CharacterMaster>().bodyPrefab, "BehemothAlly" + kind + "Body");
             // The master is destroyed with its body, so no dead allies linger.
-            var network = master.GetComponent<CharacterMaster>(); network.bodyPrefab = body; network.destroyOnBodyDeath = true;
+            var characterMaster = master.GetComponent<CharacterMaster>(); characterMaster.bodyPrefab = body; characterMaster.destroyOnBodyDeath = true;
             // Components are matched by type name only, so a type with the same name in any
             // namespace is also removed.
             foreach (var component in master.GetComponents<Component>())
@@ -82,7 +82,7 @@ internal static class BehemothAllyContent
                     Driver(master, "Hold field station", SkillSlot.None, 0f, 10f, AISkillDriver.MovementType.Stop, AISkillDriver.TargetType.Custom, false);
                 }
             }
-            else if (ai) { ((Behaviour)ai).enabled = false; }
+            else if (ai) { ai.enabled = false; }
             // Reloads the AI's driver list from the master, so it holds exactly the drivers now
             // present, in the order they were added.
             if (ai) BehemothApi.TrySet(ai, "skillDrivers", master.GetComponents<AISkillDriver>());

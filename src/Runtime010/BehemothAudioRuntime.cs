@@ -51,22 +51,22 @@ internal static class BehemothAudio {
     internal static BehemothAudioVoice Play(string cue, Vector3 point, bool loop = false, Transform follow = null, float volume = 1f, bool mapWide = false, float initialAudibility = 1f, float startSeconds = 0f) {
         if (!Pcm.TryGetValue(cue, out var clip) || !runtime) return null;
         // Destroyed voices are pruned before counting, so they never hold a slot.
-        Voices.RemoveAll(v => !(bool)v);
+        Voices.RemoveAll(v => !v);
         // At the cap only a priority cue may take a slot, by evicting a non-engine, non-priority
         // voice other than HubHum; otherwise callers get null.
         if (Voices.Count >= 64) {
             if (!Priority(cue)) return null;
-            var quiet = Voices.Find(v => (bool)v && !v.Engine && !Priority(v.Cue) && v.Cue != "HubHum");
-            if (!(bool)quiet) return null;
+            var quiet = Voices.Find(v => v && !v.Engine && !Priority(v.Cue) && v.Cue != "HubHum");
+            if (!quiet) return null;
             Voices.Remove(quiet); UnityEngine.Object.Destroy(quiet.gameObject);
         }
         // Keeps the start offset inside the clip, at least 1 ms before its end; a clip shorter
         // than that starts at 0.
         startSeconds = Mathf.Clamp(startSeconds, 0f, Mathf.Max(0f, clip.Length - 0.001f));
-        var game = new GameObject("Behemoth Sound " + cue);
-        UnityEngine.Object.DontDestroyOnLoad(game); game.transform.position = point;
-        var voice = game.AddComponent<BehemothAudioVoice>();
-        voice.Follow = follow; voice.Following = (bool)follow; voice.Loop = loop;
+        var voiceObject = new GameObject("Behemoth Sound " + cue);
+        UnityEngine.Object.DontDestroyOnLoad(voiceObject); voiceObject.transform.position = point;
+        var voice = voiceObject.AddComponent<BehemothAudioVoice>();
+        voice.Follow = follow; voice.Following = follow; voice.Loop = loop;
         // Engine voices get a slower attack, a 120-unit falloff span and the engine level.
         voice.Engine = cue.StartsWith("Engine", StringComparison.Ordinal) || cue == "TankYaw" || cue == "AllyEngine" || cue == "AllyYaw" || cue == "MegaronEngine" || cue == "MegaronYaw"; voice.MapWide = mapWide;
         voice.Cue = cue; voice.SetInitialAudibility(initialAudibility);
@@ -74,7 +74,7 @@ internal static class BehemothAudio {
         if (native) voice.Native = PcmAudioBackend.Play(clip, volume * Mathf.Clamp01(initialAudibility) * BehemothConfig.CueGain(cue), startSeconds, loop, voice.Engine);
         else if (Clips.TryGetValue(cue, out var audioClip)) {
             BehemothUnityListener.Ensure();
-            var source = game.AddComponent<AudioSource>(); voice.Source = source;
+            var source = voiceObject.AddComponent<AudioSource>(); voice.Source = source;
             source.playOnAwake = false; source.clip = audioClip; source.loop = loop;
             source.spatialBlend = mapWide ? 0.25f : 1f; source.dopplerLevel = 0f; source.minDistance = 12f;
             source.maxDistance = mapWide ? 5000f : voice.Engine ? 120f : 600f; source.rolloffMode = AudioRolloffMode.Linear;
@@ -87,13 +87,13 @@ internal static class BehemothAudio {
     private static bool Priority(string cue) => cue.StartsWith("Core", StringComparison.Ordinal) || cue == "TitanDeath" || cue == "TitanExplosion" || cue == "TitanNukeLayer";
 
     internal static void Shutdown() {
-        foreach (var voice in Voices) if ((bool)voice) UnityEngine.Object.Destroy(voice.gameObject);
+        foreach (var voice in Voices) if (voice) UnityEngine.Object.Destroy(voice.gameObject);
         Voices.Clear();
-        foreach (AudioClip clip in Clips.Values) if ((bool)clip) UnityEngine.Object.Destroy(clip);
+        foreach (AudioClip clip in Clips.Values) if (clip) UnityEngine.Object.Destroy(clip);
         Clips.Clear();
         Pcm.Clear();
         PcmAudioBackend.Shutdown();
-        if ((bool)runtime) UnityEngine.Object.Destroy(runtime);
+        if (runtime) UnityEngine.Object.Destroy(runtime);
         runtime = null;
         BehemothUnityListener.Shutdown();
     }
@@ -132,7 +132,7 @@ public sealed class BehemothAudioVoice : MonoBehaviour {
     /// <summary>
     /// True only for an engine voice that follows the body of a local user.
     /// </summary>
-    private bool LocalEngine() { if (!Engine || !(bool)Follow) return false; var b = Follow.GetComponent<RoR2.CharacterBody>(); if (!(bool)b) return false; foreach (var u in RoR2.LocalUserManager.readOnlyLocalUsersList) if ((UnityEngine.Object)u.cachedBody == (UnityEngine.Object)b) return true; return false; }
+    private bool LocalEngine() { if (!Engine || !Follow) return false; var b = Follow.GetComponent<RoR2.CharacterBody>(); if (!b) return false; foreach (var u in RoR2.LocalUserManager.readOnlyLocalUsersList) if (u.cachedBody == b) return true; return false; }
 
     private void Update() {
         if (Following) {
@@ -141,8 +141,8 @@ public sealed class BehemothAudioVoice : MonoBehaviour {
         }
         // While time is stopped the AudioSource is paused and age does not advance, so attacks and
         // fades freeze too.
-        if (Time.timeScale <= 0f) { if ((bool)Source && Source.isPlaying) { Source.Pause(); paused = true; } return; }
-        if (paused && (bool)Source) { Source.UnPause(); paused = false; }
+        if (Time.timeScale <= 0f) { if (Source && Source.isPlaying) { Source.Pause(); paused = true; } return; }
+        if (paused && Source) { Source.UnPause(); paused = false; }
         // Unscaled time keeps fades at real speed in slow motion.
         age += Time.unscaledDeltaTime;
         audibility = Mathf.MoveTowards(audibility, targetAudibility, Time.unscaledDeltaTime * 4f);
@@ -169,7 +169,7 @@ public sealed class BehemothAudioVoice : MonoBehaviour {
             Native.SpatialLeft = distance * Mathf.Sqrt(1f - Mathf.Max(0f, side));
             Native.SpatialRight = distance * Mathf.Sqrt(1f + Mathf.Min(0f, side));
         }
-        if ((bool)Source) {
+        if (Source) {
             // The local user's own engine plays unpositioned (2D); other engines stay fully 3D.
             if (Engine) Source.spatialBlend = localEngine ? 0f : 1f;
             if (SphereRadius >= 0f) { Source.spatialBlend = 0f; Source.panStereo = sphereBalance; }
@@ -178,12 +178,12 @@ public sealed class BehemothAudioVoice : MonoBehaviour {
             Source.volume = Mathf.Min(1f, Volume * audibility * cueGain * BehemothAudioLevels.Gain(Engine) * envelope * (localEngine ? localGain : 1f) * sphereGain);
         }
         // Restarts a looping source that stopped on its own, unless paused or released.
-        if (Loop && (bool)Source && !Source.isPlaying && !paused && releaseAge < 0f) { Source.loop = true; Source.Play(); }
+        if (Loop && Source && !Source.isPlaying && !paused && releaseAge < 0f) { Source.loop = true; Source.Play(); }
         // Ends when playback has finished, or once the 0.06 s release fade has run its course.
-        if ((Native != null ? !Native.Playing : !(bool)Source || (!Source.isPlaying && !paused)) || (releaseAge >= 0f && age - releaseAge > BehemothAudioEnvelope.FadeOut)) Destroy(gameObject);
+        if ((Native != null ? !Native.Playing : !Source || (!Source.isPlaying && !paused)) || (releaseAge >= 0f && age - releaseAge > BehemothAudioEnvelope.FadeOut)) Destroy(gameObject);
     }
 
-    private void OnDestroy() { Native?.Stop(); if ((bool)Source) Source.Stop(); }
+    private void OnDestroy() { Native?.Stop(); if (Source) Source.Stop(); }
 }
 
 internal static class BehemothAudioLevels {
@@ -222,12 +222,12 @@ public sealed class BehemothAudioRuntime : MonoBehaviour {
 public sealed class BehemothUnityListener : MonoBehaviour {
     private static BehemothUnityListener instance;
     internal static void Ensure() {
-        if ((bool)instance || (bool)UnityEngine.Object.FindObjectOfType<AudioListener>()) return;
+        if (instance || UnityEngine.Object.FindObjectOfType<AudioListener>()) return;
         instance = new GameObject("Behemoth Unity Audio Listener").AddComponent<BehemothUnityListener>();
         UnityEngine.Object.DontDestroyOnLoad(instance.gameObject); instance.gameObject.AddComponent<AudioListener>();
     }
-    private void LateUpdate() { var c = BehemothFx.ViewCamera; if (!(bool)c) return; transform.position = c.transform.position; transform.rotation = c.transform.rotation; }
-    internal static void Shutdown() { if ((bool)instance) Destroy(instance.gameObject); instance = null; }
+    private void LateUpdate() { var c = BehemothFx.ViewCamera; if (!c) return; transform.position = c.transform.position; transform.rotation = c.transform.rotation; }
+    internal static void Shutdown() { if (instance) Destroy(instance.gameObject); instance = null; }
 }
 
 }

@@ -25,10 +25,10 @@ namespace NormeRix.Behemoth.Runtime010
         /// </summary>
         private MeshRenderer Sphere(string name)
         {
-            var gameObject = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            gameObject.name = name;
-            gameObject.transform.SetParent(transform, false);
-            var collider = gameObject.GetComponent<Collider>();
+            var sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            sphere.name = name;
+            sphere.transform.SetParent(transform, false);
+            var collider = sphere.GetComponent<Collider>();
             if (collider)
             {
                 // Destroy is deferred to the end of the frame, so the collider is disabled first
@@ -36,7 +36,7 @@ namespace NormeRix.Behemoth.Runtime010
                 collider.enabled = false;
                 Destroy(collider);
             }
-            var filter = gameObject.GetComponent<MeshFilter>();
+            var filter = sphere.GetComponent<MeshFilter>();
             if (!sphereMesh)
             {
                 sphereMesh = Instantiate(filter.sharedMesh);
@@ -46,7 +46,7 @@ namespace NormeRix.Behemoth.Runtime010
                 sphereMesh.colors = white;
             }
             filter.sharedMesh = sphereMesh;
-            var renderer = gameObject.GetComponent<MeshRenderer>();
+            var renderer = sphere.GetComponent<MeshRenderer>();
             renderer.sharedMaterial = BehemothFx.Glow;
             renderer.shadowCastingMode = ShadowCastingMode.Off;
             renderer.receiveShadows = false;
@@ -108,24 +108,24 @@ namespace NormeRix.Behemoth.Runtime010
                     height * (0.2f + charge * 0.6f),
                     new Color(3f + meltdown * 3f, 0.025f, 0.05f, 1f),
                     0.4f + charge * 0.5f, snapshot.Core + (uint)(age * 100f));
-            for (var seat = 0; seat < arcs.Length; seat++)
+            for (var arc = 0; arc < arcs.Length; arc++)
             {
-                // 12 arcs over 4 seats, three per seat, told apart by the seat * 15 + point seed.
-                var source = BehemothFeatures.Data.seatPositions[seat % 4];
+                // 12 arcs over 4 seats, three per seat, told apart by the arc * 15 + point seed.
+                var source = BehemothFeatures.Data.seatPositions[arc % 4];
                 var target = SourcePoint(source) + transform.up * height * 0.04f;
                 for (var point = 0; point < 15; point++)
                 {
                     var t = point / 14f;
                     var direction = BehemothCoreParticles.Direction(
-                        snapshot.Core + (uint)(age * (12f + charge * 24f)), seat * 15 + point);
-                    arcs[seat].SetPosition(point,
+                        snapshot.Core + (uint)(age * (12f + charge * 24f)), arc * 15 + point);
+                    arcs[arc].SetPosition(point,
                         Vector3.Lerp(origin, target, t)
                         + direction * height * (0.025f + meltdown * 0.1f)
                         * Mathf.Sin(t * Mathf.PI));
                 }
                 var width = height * (0.006f + meltdown * 0.026f) * (1f + pulse * 0.3f);
-                arcs[seat].startWidth = arcs[seat].endWidth = width;
-                arcs[seat].startColor = arcs[seat].endColor
+                arcs[arc].startWidth = arcs[arc].endWidth = width;
+                arcs[arc].startColor = arcs[arc].endColor
                     = new Color(2f + meltdown * 4f, 0.015f, 0.045f, 0.5f + meltdown * 0.5f);
             }
             for (var orbit = 0; orbit < orbits.Length; orbit++)

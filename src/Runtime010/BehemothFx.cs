@@ -311,14 +311,14 @@ namespace NormeRix.Behemoth.Runtime010 {
             // An id of 0 asks for a fresh one. Because of the pre-increment, allocation starts at
             // 1, so 0 stays free as the "none" value that FindActor ignores.
             BehemothFxMessage message = new BehemothFxMessage { Scope = BehemothCastScope.Current, Kind = kind, Id = id == 0 ? ++nextId : id,
-                Owner = identity ? (uint)identity.netId.Value : 0, Position = from, End = to, Life = life, Size = size, Target = target,
+                Owner = identity ? identity.netId.Value : 0, Position = from, End = to, Life = life, Size = size, Target = target,
                 Emitter = emitter };
             message.OnReceived();
             foreach (NetworkConnection connection in NetworkServer.connections)
                 if (connection != null) {
                     // A failed send is reported per connection, so one broken connection does not
                     // stop delivery to the rest.
-                    try { ((INetMessage)message).Send(connection); }
+                    try { message.Send(connection); }
                     catch (Exception error) { ReportFailure("send", kind, error); }
                 }
             return message.Id;

@@ -161,9 +161,9 @@ namespace NormeRix.Behemoth.Runtime010
                 foreach(ParticleSystem effect in smoke)
                 {
                     var particles=new ParticleSystem.Particle[effect.particleCount];
-                    int count2=effect.GetParticles(particles);
-                    for(int j=0;j<count2;j++)particles[j].remainingLifetime=Mathf.Min(particles[j].remainingLifetime,.65f);
-                    effect.SetParticles(particles,count2);
+                    int copied=effect.GetParticles(particles);
+                    for(int j=0;j<copied;j++)particles[j].remainingLifetime=Mathf.Min(particles[j].remainingLifetime,.65f);
+                    effect.SetParticles(particles,copied);
                 }
             wasDamaged=target>0;
             // Severity eases at 1.5 per second, so going from 0 to 1 takes about 0.67 s.
@@ -224,7 +224,7 @@ namespace NormeRix.Behemoth.Runtime010
             if(power<=0){sparks.Clear();sparkBudget=0;}
             // Fractional sparks carry over between frames. For example, at 35 per second and 60
             // fps about 0.58 accrue each frame, so one spark emits roughly every other frame.
-            sparkBudget+=Time.deltaTime*(float)(severity*power)*(dying?110:35);
+            sparkBudget+=Time.deltaTime*(severity*power)*(dying?110:35);
             int count=(int)sparkBudget;sparkBudget-=count;
             if(count>0)
             {

@@ -59,7 +59,7 @@ public sealed class BehemothMegaBombWallDamage : MonoBehaviour
         if (!BehemothTitanRules.Finite(dt) || dt <= 0f) return;
         age += dt;
         // Hard limit on lifetime, whatever the wall's alpha is.
-        if (age >= 27.757235f) { Finish(); return; }
+        if (age >= TU1MegaBombPlan.Duration) { Finish(); return; }
         TU1MegaBombPlan.Frame frame = TU1MegaBombPlan.Sample(age, 5.2f, 34f);
         float radius = frame.GroundRadius * scale;
         float wallHeight = frame.GroundHeight * scale;

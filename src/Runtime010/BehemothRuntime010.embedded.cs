@@ -148,7 +148,7 @@ namespace NormeRix.Behemoth.Runtime010
         /// </summary>
         internal static bool NativeSurface(Renderer surface)
         {
-            return !(bool)surface.GetComponent<BehemothSurfaceAppearance>();
+            return !surface.GetComponent<BehemothSurfaceAppearance>();
         }
 
         internal static CharacterModel.RendererInfo RendererInfo(Renderer surface)

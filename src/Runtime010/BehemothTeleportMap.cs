@@ -214,9 +214,8 @@ namespace NormeRix.Behemoth.Runtime010 {
    // GUI y grows downward while viewport y grows upward, hence the flip.
    float u = (current.mousePosition.x - rect.x) / rect.width, v = 1 - (current.mousePosition.y - rect.y) / rect.height;
    if (current.type == EventType.ScrollWheel) {
-    // The center outputs are an offset added to mapCenter, not an absolute center.
-    float oldSize, centerX, centerZ; BehemothRules.ZoomMap(u, v, viewHalf, current.delta.y, 25f, BehemothConfig.TeleportRange.Value, out oldSize, out centerX, out centerZ);
-    mapCenter += new Vector3(centerX, 0, centerZ); viewHalf = oldSize;
+    float newHalf, offsetX, offsetZ; BehemothRules.ZoomMap(u, v, viewHalf, current.delta.y, 25f, BehemothConfig.TeleportRange.Value, out newHalf, out offsetX, out offsetZ);
+    mapCenter += new Vector3(offsetX, 0, offsetZ); viewHalf = newHalf;
     UpdateCamera(); current.Use(); return;
    }
    // Converts pixels to metres. With viewHalf 500 and a 540 px map, one pixel is about 1.85 m.
@@ -266,7 +265,7 @@ namespace NormeRix.Behemoth.Runtime010 {
    int mask = LayerIndex.world.mask | LayerIndex.defaultLayer.mask;
    // CollidableLayers is read by name. If the value is not a LayerMask, only the world and default
    // layers are used.
-   if (owner && owner.characterMotor) { object motor = BehemothApi.Get(owner.characterMotor.Motor, "CollidableLayers"); if (motor is LayerMask) mask |= ((LayerMask)motor).value; }
+   if (owner && owner.characterMotor) { object layers = BehemothApi.Get(owner.characterMotor.Motor, "CollidableLayers"); if (layers is LayerMask) mask |= ((LayerMask)layers).value; }
    return mask;
   }
   private static readonly RaycastHit[] GroundHits = new RaycastHit[48];
@@ -305,14 +304,14 @@ namespace NormeRix.Behemoth.Runtime010 {
    // evaluation.
    if (hit.normal.y < .55f) { result.Code = BehemothPlacementCode.TooSteep; return result; }
    result.HasGround = true;
-   float hullLength = BehemothConfig.Height;
+   float hullHeight = BehemothConfig.Height;
    // Tilt is capped at 55° toward the surface normal.
    Vector3 normal = Vector3.RotateTowards(Vector3.up, hit.normal, 55f * Mathf.Deg2Rad, 0f).normalized;
    result.Rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(heading * Vector3.forward, normal), normal);
    // Extra lift so the motor's round base clears a tilted surface. For example, MotorRadius 2 on a
    // normal with y 0.8 gives 2 × (1.25 − 1) = 0.5 m. On flat ground it adds 0.
    float contactRadius = BehemothConfig.MotorRadius * (1f / Mathf.Max(.55f, normal.y) - 1f);
-   result.Position = hit.point + Vector3.up * (hullLength * .5f + contactRadius + .05f);
+   result.Position = hit.point + Vector3.up * (hullHeight * .5f + contactRadius + .05f);
    delta = result.Position - body.transform.position;
    // Range is checked again because the raised body center can leave the sphere when the surface
    // point did not.
@@ -320,13 +319,13 @@ namespace NormeRix.Behemoth.Runtime010 {
    // A destination within 1 m of the current position is refused.
    if (delta.sqrMagnitude < 1f) { result.Code = BehemothPlacementCode.TooClose; return result; }
    // The capsule is shrunk 0.025 m so grazing contact does not block. The segment keeps the
-   // capsule's total height at hullLength, so its bottom sits contactRadius + 0.05 m above the
+   // capsule's total height at hullHeight, so its bottom sits contactRadius + 0.05 m above the
    // surface.
    float radius = Mathf.Max(.1f, BehemothConfig.MotorRadius - .025f);
-   float segment = Mathf.Max(0f, hullLength * .5f - BehemothConfig.MotorRadius);
-   Vector3 end = result.Position - Vector3.up * segment, top = result.Position + Vector3.up * segment;
+   float segment = Mathf.Max(0f, hullHeight * .5f - BehemothConfig.MotorRadius);
+   Vector3 bottom = result.Position - Vector3.up * segment, top = result.Position + Vector3.up * segment;
    int mask = GroundMask(body) | LayerIndex.collideWithCharacterHullOnly.mask;
-   foreach (Collider collider in Physics.OverlapCapsule(end, top, radius, mask, QueryTriggerInteraction.Ignore)) if (!OwnCollider(collider, body)) { result.Code = BehemothPlacementCode.Blocked; return result; }
+   foreach (Collider collider in Physics.OverlapCapsule(bottom, top, radius, mask, QueryTriggerInteraction.Ignore)) if (!OwnCollider(collider, body)) { result.Code = BehemothPlacementCode.Blocked; return result; }
    result.Code = BehemothPlacementCode.Fits; return result;
   }
   internal static BehemothPlacement FromAim(CharacterBody body, Ray aim) {

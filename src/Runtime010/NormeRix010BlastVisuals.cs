@@ -122,9 +122,9 @@ public sealed class BehemothRecordedMegaBombPlayer : MonoBehaviour{
         var root=transform.position; var rotation=wall.rotation;
         for(int i=0;i<wallBase.Length;i++){
             var stock=wallBase[i];
-            var local=root+rotation*new Vector3(stock.x*scale.x,0,stock.z*scale.z);
+            var world=root+rotation*new Vector3(stock.x*scale.x,0,stock.z*scale.z);
             float floor=root.y;
-            var start=new Vector3(local.x,root.y+ceiling,local.z);
+            var start=new Vector3(world.x,root.y+ceiling,world.z);
             if(Physics.Raycast(start,Vector3.down,out var ground,distance,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))floor=ground.point.y;
             // The ground offset is divided by the wall's y scale so the vertex lands on the ground
             // once scaled. Ground 10 below the root at scale.y 0.4 adds -25 in mesh units.

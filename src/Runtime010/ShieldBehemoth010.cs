@@ -346,7 +346,7 @@ public sealed class BehemothFlyingFx : MonoBehaviour
                     // Each trace keeps 49 points spaced shellTraceLife/48 seconds apart, so point
                     // 0 is now and point 48 is one trace life back. With a trace life of 0.48 the
                     // step is 0.01 s. The clamp at 0 stacks early points at the launch position.
-                    float t = Mathf.Max(0f, age - (float)k * BehemothFxPlan.Data.shellTraceLife / 48f);
+                    float t = Mathf.Max(0f, age - k * BehemothFxPlan.Data.shellTraceLife / 48f);
                     float offset = j switch
                     {
                         0 => 0f,
@@ -380,7 +380,7 @@ public sealed class BehemothFlyingFx : MonoBehaviour
         {
             for (int j = 0; j < TracePoints; j++)
             {
-                float t = Mathf.Max(0f, age - (float)j * BehemothFxPlan.Data.shellTraceLife / 48f);
+                float t = Mathf.Max(0f, age - j * BehemothFxPlan.Data.shellTraceLife / 48f);
                 float offset = i switch
                 {
                     0 => 0f,
@@ -506,18 +506,18 @@ internal static class BehemothFortressAssets
         {
             return HubModel();
         }
-        string text = Path.Combine(BehemothAssets.Root, "Fortress");
-        FortressModel fortressModel = JsonUtility.FromJson<FortressModel>(File.ReadAllText(Path.Combine(text, kind + ".json")));
+        string directory = Path.Combine(BehemothAssets.Root, "Fortress");
+        FortressModel fortressModel = JsonUtility.FromJson<FortressModel>(File.ReadAllText(Path.Combine(directory, kind + ".json")));
         // Only schema 1 with at least one surface is accepted.
         if (fortressModel == null || fortressModel.schema != 1 || fortressModel.surfaces == null || fortressModel.surfaces.Length == 0)
         {
             throw new InvalidDataException("Invalid fortress source model " + kind);
         }
         // The template stays inactive and survives scene loads; Clone activates each copy.
-        GameObject gameObject = new GameObject("TU fortress " + kind);
-        gameObject.SetActive(false);
-        UnityEngine.Object.DontDestroyOnLoad(gameObject);
-        owned.Add(gameObject);
+        GameObject template = new GameObject("TU fortress " + kind);
+        template.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(template);
+        owned.Add(template);
         FortressSurface[] surfaces = fortressModel.surfaces;
         foreach (FortressSurface fortressSurface in surfaces)
         {
@@ -548,17 +548,17 @@ internal static class BehemothFortressAssets
                 tangents[k] = new Vector4(normalized.x, normalized.y, normalized.z, 1f);
             }
             mesh.tangents = tangents;
-            Texture2D texture = Texture(Path.Combine(text, fortressSurface.texture));
-            Texture2D emission = Texture(Path.Combine(text, fortressSurface.emissionTexture));
+            Texture2D texture = Texture(Path.Combine(directory, fortressSurface.texture));
+            Texture2D emission = Texture(Path.Combine(directory, fortressSurface.emissionTexture));
             Material material = ((!(kind == "Hub") || !fortressSurface.name.Equals("glow", StringComparison.OrdinalIgnoreCase)) ? BehemothAllyTextureMaterial.Create("Fortress original " + fortressSurface.name, texture, emission, Color.white, Color.white, fortressSurface.fullBright, BehemothAssets.BodyMaterial) : BehemothFxMaterials.Create("Fortress hub original glow", texture, 3005, true));
             owned.Add(material);
-            Transform obj = BehemothAssets.Child(gameObject.transform, fortressSurface.name, Vector3.zero);
+            Transform obj = BehemothAssets.Child(template.transform, fortressSurface.name, Vector3.zero);
             obj.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
             obj.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
         }
         // Add throws on a duplicate key, and the cache check above prevents one.
-        models.Add(kind, gameObject);
-        return gameObject;
+        models.Add(kind, template);
+        return template;
     }
 
     /// <summary>
@@ -571,14 +571,14 @@ internal static class BehemothFortressAssets
         {
             throw new InvalidOperationException("The original Behemoth hub template is unavailable.");
         }
-        Transform transform = BehemothVisualRig.Find(BehemothAssets.Model.transform, "turretbase");
-        if (!transform)
+        Transform turretBase = BehemothVisualRig.Find(BehemothAssets.Model.transform, "turretbase");
+        if (!turretBase)
         {
             throw new InvalidDataException("The original Behemoth HUB node is unavailable.");
         }
         Bounds bounds = default(Bounds);
-        bool flag = true;
-        MeshFilter[] meshFilters = transform.GetComponentsInChildren<MeshFilter>(true);
+        bool empty = true;
+        MeshFilter[] meshFilters = turretBase.GetComponentsInChildren<MeshFilter>(true);
         foreach (MeshFilter meshFilter in meshFilters)
         {
             if (!meshFilter.sharedMesh)
@@ -590,11 +590,11 @@ internal static class BehemothFortressAssets
             {
                 // Bounds are taken in turretbase local space, matching the space the copy is
                 // scaled in.
-                Vector3 point = transform.InverseTransformPoint(meshFilter.transform.TransformPoint(vertex));
-                if (flag)
+                Vector3 point = turretBase.InverseTransformPoint(meshFilter.transform.TransformPoint(vertex));
+                if (empty)
                 {
                     bounds = new Bounds(point, Vector3.zero);
-                    flag = false;
+                    empty = false;
                 }
                 else
                 {
@@ -603,7 +603,7 @@ internal static class BehemothFortressAssets
             }
         }
         // No vertices, or a flat mesh, would make the height scale below divide by zero.
-        if (flag || bounds.size.y <= 0.001f)
+        if (empty || bounds.size.y <= 0.001f)
         {
             throw new InvalidDataException("The original Behemoth HUB mesh is empty.");
         }
@@ -611,7 +611,7 @@ internal static class BehemothFortressAssets
         hub.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(hub);
         owned.Add(hub);
-        GameObject obj = UnityEngine.Object.Instantiate<GameObject>(transform.gameObject, hub.transform, false);
+        GameObject obj = UnityEngine.Object.Instantiate<GameObject>(turretBase.gameObject, hub.transform, false);
         obj.name = "ExactBehemothHub";
         // For example, a height of 4 gives scale 0.25, and a min.y of 2 moves the copy down by
         // 0.5.
@@ -620,12 +620,12 @@ internal static class BehemothFortressAssets
         obj.transform.localRotation = Quaternion.identity;
         obj.transform.localPosition = new Vector3(-bounds.center.x, -bounds.min.y, -bounds.center.z) * scale;
         obj.SetActive(true);
-        string text = Path.Combine(BehemothAssets.Root, "Fortress");
-        Texture2D stripes = Texture(Path.Combine(text, "PlacedHubStripes.png"));
-        Texture2D mask = Texture(Path.Combine(text, "PlacedHubMask.png"));
+        string directory = Path.Combine(BehemothAssets.Root, "Fortress");
+        Texture2D stripes = Texture(Path.Combine(directory, "PlacedHubStripes.png"));
+        Texture2D mask = Texture(Path.Combine(directory, "PlacedHubMask.png"));
         // Makes one recoloured material per distinct original and shares it across all renderers
         // that used it.
-        Dictionary<Material, Material> dictionary = new Dictionary<Material, Material>();
+        Dictionary<Material, Material> recoloured = new Dictionary<Material, Material>();
         Renderer[] renderers = obj.GetComponentsInChildren<Renderer>(true);
         foreach (Renderer hubRenderer in renderers)
         {
@@ -634,12 +634,12 @@ internal static class BehemothFortressAssets
             for (int j = 0; j < sharedMaterials.Length; j++)
             {
                 Material original = sharedMaterials[j];
-                if ((bool)original)
+                if (original)
                 {
-                    if (!dictionary.TryGetValue(original, out var value))
+                    if (!recoloured.TryGetValue(original, out var value))
                     {
                         value = BehemothPlacedHubMaterials.Red(original, stripes, mask);
-                        dictionary.Add(original, value);
+                        recoloured.Add(original, value);
                         owned.Add(value);
                     }
                     sharedMaterials[j] = value;
@@ -679,7 +679,7 @@ internal static class BehemothFortressAssets
     {
         foreach (UnityEngine.Object item in owned)
         {
-            if ((bool)item)
+            if (item)
             {
                 UnityEngine.Object.Destroy(item);
             }
