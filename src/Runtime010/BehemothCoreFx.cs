@@ -434,7 +434,7 @@ public sealed class BehemothCoreManager : MonoBehaviour {
 				try {
 					BehemothMegaBombWallDamage.Start(
 						entry.Body, entry.Position, entry.Damage / BehemothCoreRules.DamageCoefficient,
-						2.0f, entry.Team,
+						BehemothMegaBombWallRules.PlayerScale, entry.Team,
 						true, entry.Master);
 				}
 				catch (Exception e) { BehemothPlugin.Log.LogError("Mega Bomb white-wall creation failed: " + e); }

@@ -219,7 +219,7 @@ public sealed class BehemothDeploymentManager : MonoBehaviour
         foreach (var e in entries)
         {
             if (e.Kind != BehemothAllyKind.DropZone || e.FromZone) continue;
-            float target = interval * (e.Master && BehemothFortressManager.InHub(e.Master.GetBody()) ? 0.5f : 1f);
+            float target = interval * (e.Master && BehemothFortressManager.InHub(e.Master.GetBody()) ? BehemothFortressRules.IntervalMultiplier : 1f);
             if (!Mathf.Approximately(target, e.Period))
             {
                 // Never make an already-late zone arrive immediately when the region changes.

@@ -189,7 +189,7 @@ namespace NormeRix.Behemoth.Runtime010
             float half=55*scale;
             var corners=new[] { new Vector3(-half,0,-half),new Vector3(half,0,-half),
                 new Vector3(half,0,half),new Vector3(-half,0,half) };
-            points=new Vector3[16];
+            points=new Vector3[BehemothFortressRules.Segments];
             for(int c=0;c<4;c++) for(int s=0;s<4;s++)
             {
                 var raw=hub+rot*Vector3.Lerp(corners[c],corners[(c+1)%4],s/4f);
@@ -223,7 +223,7 @@ namespace NormeRix.Behemoth.Runtime010
                 && !BehemothPilotingManager.Locked
                 && BehemothFortressRules.Valid(yaw,scale)
                 && BehemothFortressRules.ValidWalls(wallScale)
-                && Vector3.Distance(requested,builder.corePosition)<=180) { }
+                && Vector3.Distance(requested,builder.corePosition)<=BehemothFortressRules.BuildRange) { }
             else return false;
             EnsureScope();
             // Dead fortresses and hubs are pruned before the limits are checked, so destroyed ones
@@ -232,7 +232,7 @@ namespace NormeRix.Behemoth.Runtime010
             foreach(var destroyed in hubs.Where(h=>!Alive(h.Piece)).ToArray()) DestroyPiece(destroyed.Piece);
             hubs.RemoveAll(h=>!Alive(h.Piece));
             // Fortress centers are also in hubs, so this limit of 4 covers both kinds.
-            if(hubs.Count(h=>Alive(h.Piece))>=4)
+            if(hubs.Count(h=>Alive(h.Piece))>=BehemothFortressRules.MaxHubs)
             {
                 LastError="Map hub limit reached (4/4), including fortress centers. Remove a hub first.";
                 return false;
@@ -249,18 +249,18 @@ namespace NormeRix.Behemoth.Runtime010
                 BuildFx(builder);
                 return true;
             }
-            if(forts.Count>=3)
+            if(forts.Count>=BehemothFortressRules.MaxFortresses)
             {
                 LastError="Map fortress limit reached (3/3). Remove a fortress first.";
                 return false;
             }
             if(!Layout(requested,yaw,scale,out var points,out var center)) return false;
-            float dome=110*scale, wall=BehemothConfig.Height*wallScale;
+            float dome=BehemothFortressRules.MaxSide*scale, wall=BehemothConfig.Height*wallScale;
             var fort=new Fort { Owner=builder.master,Center=center,
-                Edges=new BehemothFortressEdge[16] };
-            for(int side=0;side<16;side++)
+                Edges=new BehemothFortressEdge[BehemothFortressRules.Segments] };
+            for(int side=0;side<BehemothFortressRules.Segments;side++)
             {
-                var a=points[side]; var b=points[(side+1)%16];
+                var a=points[side]; var b=points[(side+1)%BehemothFortressRules.Segments];
                 // The gate is side 1, spanning a quarter to half of the first corner-to-corner
                 // edge.
                 bool gate=side==1;
@@ -419,11 +419,11 @@ namespace NormeRix.Behemoth.Runtime010
                     BehemothSupport.EnsureReceiver(b);
                     // A body's first tick in a hub only schedules the heal. After that it heals
                     // 1.5% of full health every 2 s. For example, 1000 HP gives 15 HP per 2 s.
-                    if(!nextHeal.TryGetValue(b,out var due)) nextHeal[b]=Time.time+2;
+                    if(!nextHeal.TryGetValue(b,out var due)) nextHeal[b]=Time.time+BehemothFortressRules.HealInterval;
                     else if(Time.time>=due)
                     {
-                        b.healthComponent.Heal(b.healthComponent.fullHealth*.015f,default,true);
-                        nextHeal[b]=Time.time+2;
+                        b.healthComponent.Heal(b.healthComponent.fullHealth*BehemothFortressRules.HealFraction,default,true);
+                        nextHeal[b]=Time.time+BehemothFortressRules.HealInterval;
                     }
                 }
             }

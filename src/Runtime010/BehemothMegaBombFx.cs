@@ -55,7 +55,7 @@ internal static class BehemothMegaBombFx
         if (!prefab) { GameObject fallback = new("Behemoth core blast fallback"); fallback.transform.SetParent(parent, false); fallback.AddComponent<BehemothCoreExplosionFx>().Begin(new BehemothCoreMessage { Core = id, Position = position, Scale = BehemothConfig.EffectiveScale }); BehemothAudio.Play("CoreMegaBomb", position); return; }
         GameObject instance = Object.Instantiate(prefab, position, Quaternion.identity);
         instance.transform.SetParent(parent, true);
-        instance.transform.localScale = Vector3.one * 2f;
+        instance.transform.localScale = Vector3.one * BehemothMegaBombWallRules.PlayerScale;
         active.Add(instance);
         NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect bombEffect = instance.AddComponent<NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect>();
         // playOnStart is off so Play runs only after the fields are set. Volume starts at 0
@@ -95,7 +95,7 @@ internal static class BehemothMegaBombFx
             {
                 GameObject shockwaves = Object.Instantiate(prefab, position, Quaternion.identity);
                 shockwaves.name = "Titan sky shockwaves";
-                shockwaves.transform.localScale = .5f * Vector3.one;
+                shockwaves.transform.localScale = BehemothMegaBombWallRules.TitanScale * Vector3.one;
                 active.Add(shockwaves);
                 foreach (AudioSource source in shockwaves.GetComponentsInChildren<AudioSource>(true)) source.mute = true;
                 NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect effect = shockwaves.AddComponent<NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect>();
@@ -112,7 +112,7 @@ internal static class BehemothMegaBombFx
         if (!prefab || !titanSpawned.Add(id)) return false;
         GameObject instance = Object.Instantiate(prefab, position, Quaternion.identity);
         instance.name = "Titan private warm fire explosion";
-        instance.transform.localScale = .5f * Vector3.one;
+        instance.transform.localScale = BehemothMegaBombWallRules.TitanScale * Vector3.one;
         active.Add(instance);
         foreach (AudioSource source in instance.GetComponentsInChildren<AudioSource>(true)) source.mute = true;
         NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect bombEffect = instance.AddComponent<NormeRix.Behemoth.MegaBombV13.TU1MegaBombEffect>();

@@ -703,7 +703,7 @@ namespace NormeRix.Behemoth.Runtime010
                 BehemothTitanRules.WallSeconds,
                 BehemothTitanRules.WallRadius, 0, 0, 0);
             BehemothMegaBombWallDamage.Start(source, transform.position,
-                damage * .5f, .5f, team, false, null);
+                damage * .5f, BehemothMegaBombWallRules.TitanScale, team, false, null);
 
             HashSet<HealthComponent> seen = new HashSet<HealthComponent>();
             // The list is copied because damage can kill bodies and change the live list during
