@@ -43,6 +43,18 @@ namespace NormeRix.Behemoth.Tests
         }
 
         [Fact]
+        public void EachSolidUnderlayIsDrawnWhileTheModelIsVisible()
+        {
+            var body = PluginHost.NewRun();
+            PluginHost.Step(30);
+            var model = body.GetComponent<ModelLocator>().modelTransform.GetComponent<CharacterModel>();
+            Assert.Equal(VisibilityLevel.Visible, model.visibility);
+            var underlays = model.GetComponentsInChildren<BehemothSurfaceAppearance>();
+            Assert.Equal(3, underlays.Length);
+            Assert.All(underlays, u => Assert.True(u.GetComponent<MeshRenderer>().enabled));
+        }
+
+        [Fact]
         public void WasdDrivesTheHullForwardAndTurnsItAtTheConfiguredRate()
         {
             var body = PluginHost.NewRun();

@@ -124,10 +124,10 @@ namespace NormeRix.Behemoth.Runtime010
             // The model is cached once found. While none exists, the lookup repeats every call.
             if (!model) model = GetComponentInParent<CharacterModel>();
             // The underlay shows only while the aspect renderer is enabled and the model
-            // visibility is level 4 or 5. It also shows when no CharacterModel parent is found.
+            // is Visible or Revealed. It also shows when no CharacterModel parent is found.
             solidSurface.enabled = aspectSurface.enabled && (!model ||
-                model.visibility == (VisibilityLevel)5 ||
-                model.visibility == (VisibilityLevel)4);
+                model.visibility == VisibilityLevel.Visible ||
+                model.visibility == VisibilityLevel.Revealed);
             solidSurface.forceRenderingOff = aspectSurface.forceRenderingOff;
             CopyProperties();
         }
